@@ -58,7 +58,7 @@ namespace EvreRio
             EventManager.GetInstance().Notify += new EventManager.Event_Notify(UpdateServer_Notify);
 
             m_packageList = new ArrayList();
-            m_rollback = new Rollback(Util.Path.GetDownloadTempPath());
+            m_rollback = new Rollback(Path.GetDownloadTempPath());
             if (!UpdateLog.IsAbort())
             {
                 UpdateLog.SetAction(UpdateLog.LogAction.None);
@@ -913,16 +913,16 @@ namespace EvreRio
         public void SelfUpdate()
         {
             UpdateItem package = (UpdateItem) m_packageList[0];
-            UpdateItem product = (UpdateItem)package.GetProductList()[0];
+            DeltaProductItem product = (DeltaProductItem)package.GetProductList()[0];
 
             string localCabPath = Path.GetDownloadTempPath();
             Path.AddBackslash(ref localCabPath);
             localCabPath += "PrepareInstallTemp\\";
-            string localCabFile = localCabPath +product.GetProduct() + ".cab";
+            string localCabFile = localCabPath +product.GetProductName() + ".cab";
 
             string localConfigPath = Path.GetDownloadTempPath();
             Path.AddBackslash(ref localConfigPath);
-            localConfigPath = localConfigPath + "PrepareTemp\\" + product.GetProduct() + ".cab";           
+            localConfigPath = localConfigPath + "PrepareTemp\\" + product.GetProductName() + ".cab";           
 
             string version = package.GetUpdateVersion();
             version = version.Substring(version.IndexOf(';') + 1);
@@ -939,7 +939,7 @@ namespace EvreRio
             string project = ((DeltaProductItem)productList[0]).GetProject();
             string endDeltaIndex = ((DeltaProductItem)productList[0]).GetEndDeltaIndex().ToString();
 
-            UpdateLog.WriteLog(package.GetProduct(), "Extract SelfUpdate : " + product.GetProduct());
+            UpdateLog.WriteLog(package.GetProduct(), "Extract SelfUpdate : " + product.GetProductName());
 
             CabLib.Extract targetCab = new CabLib.Extract();
 
@@ -967,7 +967,7 @@ namespace EvreRio
             {
                 string path = XmlManager.getAttribute(productInfo, "Path");
 
-                string execPath = Path.AddBackslash(localCabPath) + product.GetProduct() + "\\" + path;
+                string execPath = Path.AddBackslash(localCabPath) + product.GetProductName() + "\\" + path;
 
                 string param = XmlManager.getAttribute(productInfo, "Para");
 
@@ -980,13 +980,13 @@ namespace EvreRio
                         localCabPath = localCabPath.Substring(0, localCabPathLen - 1);
                     }
 
-                    if (!IsInsideFolder(Path.AddBackslash(localCabPath) + product.GetProduct(), execPath))
+                    if (!IsInsideFolder(Path.AddBackslash(localCabPath) + product.GetProductName(), execPath))
                     {
                         UpdateLog.WriteLog(package.GetProduct(), "Skip execute outside of extract folder : " + path);
                         continue;
                     }
 
-                    string s = string.Format(" \"{0}\" \"{1}\" \"{2}\" ", Path.AddBackslash(localCabPath)+product.GetProduct(), project, endDeltaIndex);
+                    string s = string.Format(" \"{0}\" \"{1}\" \"{2}\" ", Path.AddBackslash(localCabPath)+product.GetProductName(), project, endDeltaIndex);
                     Process.Start(execPath, s);
                 }
                 else
@@ -1007,7 +1007,7 @@ namespace EvreRio
 
         private static bool IsInsideFolder(string baseFolder, string filePath)
         {
-            string fullBase = System.IO.Path.GetFullPath(baseFolder).TrimEnd('\\') + "\\";
+            string fullBase = System.IO.Path.GetFullPath(baseFolder).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
             string fullPath = System.IO.Path.GetFullPath(filePath);
             return fullPath.StartsWith(fullBase, StringComparison.OrdinalIgnoreCase);
         }

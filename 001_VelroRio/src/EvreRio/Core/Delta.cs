@@ -358,10 +358,10 @@ namespace EvreRio.Core
         {
             try
             {
-                string basePath = Path.GetFullPath(baseDirectory).TrimEnd('\\');
-                string fullPath = Path.GetFullPath(path).TrimEnd('\\');
+                string basePath = Path.GetFullPath(baseDirectory).TrimEnd(Path.DirectorySeparatorChar);
+                string fullPath = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
                 return string.Equals(fullPath, basePath, StringComparison.OrdinalIgnoreCase)
-                    || fullPath.StartsWith(basePath + "\\", StringComparison.OrdinalIgnoreCase);
+                    || fullPath.StartsWith(basePath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
             }
             catch (Exception)
             {

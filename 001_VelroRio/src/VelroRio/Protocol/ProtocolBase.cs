@@ -7,7 +7,7 @@ using EvreRio;
 
 namespace VelroRio.Protocol
 {
-    class ProtocolBase
+    public class ProtocolBase
     {
         #region constructor & destructor
         protected ProtocolBase()

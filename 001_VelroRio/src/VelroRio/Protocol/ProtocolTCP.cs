@@ -2,6 +2,7 @@ using System;
 
 using EvreRio;
 using VelroRio.Util;
+using VelroRio.Packet;
 
 namespace VelroRio.Protocol
 {

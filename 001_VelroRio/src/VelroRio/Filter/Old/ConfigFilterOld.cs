@@ -1,6 +1,5 @@
 using EvreRio;
 using VelroRio.Protocol;
-using VelroRio.Cab;
 using Talretec.Win32;
 using System;
 using System.Collections;
