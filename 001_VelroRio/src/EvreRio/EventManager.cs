@@ -43,7 +43,8 @@ namespace EvreRio
 			DeltaFail,
 
 			Download,
-			SelfUpdate
+			SelfUpdate,
+			Result
 		};
 
 		private States				m_State;

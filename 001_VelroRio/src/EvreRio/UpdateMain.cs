@@ -660,7 +660,7 @@ namespace EvreRio
                     string ip = SystemInfo.GetIP();
                     foreach (UpdateItem  temp in m_packageList)
                     {
-                        m_protocol.ReportDownloadStatus(uniqueID + ";" + ip, temp.GetInstallVersion(), temp.GetUpdateVersion(), true, 10);
+                        m_protocol.ReportUpdateStatus(uniqueID + ";" + ip, temp.GetInstallVersion(), temp.GetUpdateVersion(), true, 10);
                     }
                     break;
                 default:

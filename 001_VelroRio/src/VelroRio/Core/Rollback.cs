@@ -429,7 +429,7 @@ namespace VelroRio.Core
 					break;
 				case 1:
 					// value name 만 있으면 값이 없던 상태이므로 값을 지운다.
-					regkey.DeleteValue( valueName );
+					regkey.DeleteValue( valueName, false );
 					break;
 				case 2:
 					// 기본 value value name 만 레지스트리가 생서된다.

@@ -72,7 +72,7 @@ namespace VelroRio.Filter.Delta
 				// Fallback for items with no per-product Path value: read Path from the package
 				// key itself.
 				RegistryKey key = null;
-				string versionKey =  XmlManager.getAttribute(@"Main/VersionInfo","Package",path);
+				string versionKey =  GetConfigPackage(path);
 				RegistryConfig.OpenUpdateHKLM(ref key, versionKey);
 
 				if ( key != null )
@@ -85,6 +85,23 @@ namespace VelroRio.Filter.Delta
 					key.Close();
 				}
 			}
+		}
+
+		/// <summary>
+		/// The product's value of the package config (an attribute of Main/Product/&lt;product&gt;);
+		/// the constructor's settings are read through it, so an old-engine item can read its INI instead.
+		/// </summary>
+		protected virtual string GetConfigValue( string key, string path )
+		{
+			return XmlManager.getAttribute( @"Main/Product/" + m_productName, key, path );
+		}
+
+		/// <summary>
+		/// The package that the package config names (Main/VersionInfo Package).
+		/// </summary>
+		protected virtual string GetConfigPackage( string path )
+		{
+			return XmlManager.getAttribute( @"Main/VersionInfo", "Package", path );
 		}
 
 		/// <summary>
@@ -317,7 +334,7 @@ namespace VelroRio.Filter.Delta
 			string project;
 			// The Project attribute doubles as a marker: a Begin or End attribute equal to it
 			// means the service pack, index 0.
-			project = XmlManager.getAttribute( @"Main/Product/" + m_productName, "Project", path );
+			project = GetConfigValue("Project", path);
 
 
 			// The key name is used only for its length, as the prefix to strip from "Begin"/"End"
@@ -327,13 +344,13 @@ namespace VelroRio.Filter.Delta
             this.m_beginDeltaIndex = 0;
 
             // EndDelta는 얼마나 최신까지 Init되어 있는지 알려줌.
-            begindelta = XmlManager.getAttribute(@"Main/Product/" + m_productName, "End", path);
+            begindelta = GetConfigValue("End", path);
             // Throws if End is empty or shorter than the prefix; the value is assumed to be the
             // prefix followed by an integer. Example: "Delta7" gives 8.
             this.m_endDeltaIndex = int.Parse(begindelta.Substring( enddelta.Length )) + 1;
 
             // 별다른 RollbackFlag가 없을때의 BeginDelta 설정.
-            begindelta = XmlManager.getAttribute(@"Main/Product/" + m_productName, "Begin", path);
+            begindelta = GetConfigValue("Begin", path);
 			if( begindelta == project )
 			{
 				m_beginDeltaIndex = 0; // service pack
@@ -348,7 +365,7 @@ namespace VelroRio.Filter.Delta
             // 그런데 어떤 이유로 Setup부터 다운로드 받는 것 이후로 Delta 다운로드가 되지 않았을 때는
             // BeginDelta의 정상화가 이루어지지 않는 문제가 있었음.
             // 다른 Path에 설치된 경우는 Rollback이 되지 않는 경우가 대부분인데, 다음 처리가 필요함.
-            String pack = XmlManager.getAttribute(@"Main/VersionInfo", "Package", path);
+            String pack = GetConfigPackage(path);
             if (pack != String.Empty)
             {
                //
@@ -384,7 +401,7 @@ namespace VelroRio.Filter.Delta
             }
 
             // 별다른 RollbackFlag가 없을때의 EndDelta 설정.
-            begindelta = XmlManager.getAttribute(@"Main/Product/" + m_productName, "End", path);
+            begindelta = GetConfigValue("End", path);
 			// End is parsed a second time so the service-pack case can set the end index to 0;
 			// otherwise the result matches the earlier parse.
 			if( begindelta == project )
@@ -404,7 +421,7 @@ namespace VelroRio.Filter.Delta
 		{
 			// Any value other than the Disable token, including a missing attribute, enables user
 			// selection.
-			m_userSelect = XmlManager.getAttribute(@"Main/Product/" + m_productName, "UserSelect", path) == _IniPackage.Value.Disable.ToString() ? false : true;
+			m_userSelect = GetConfigValue("UserSelect", path) == _IniPackage.Value.Disable.ToString() ? false : true;
 		}
 		
 		/// <summary>
@@ -412,7 +429,7 @@ namespace VelroRio.Filter.Delta
 		/// </summary>
 		private void SetRegistryInfo( string path )
 		{
-			string versionKey = XmlManager.getAttribute( @"Main/VersionInfo", "Package", path );
+			string versionKey = GetConfigPackage(path);
 
             RegistryKey key = null;
             RegistryConfig.OpenUpdateHKLM(ref key, versionKey + "\\" + m_productName);
@@ -487,7 +504,7 @@ namespace VelroRio.Filter.Delta
                 if (fileversion.FileVersion == null)
                 {
                     m_oldVersion = "0";
-                    m_newVersion = XmlManager.getAttribute(@"Main/Product/" + m_productName, "NewVersion", path);
+                    m_newVersion = GetConfigValue("NewVersion", path);
                     return true;
                 }
                 
@@ -495,7 +512,7 @@ namespace VelroRio.Filter.Delta
 				m_oldVersion = m_oldVersion.Replace(",", ".");
 				m_oldVersion = m_oldVersion.Replace(" ", "");
 
-				m_newVersion = XmlManager.getAttribute(@"Main/Product/" + m_productName, "NewVersion", path);
+				m_newVersion = GetConfigValue("NewVersion", path);
 
                 } else {
                    return false;
@@ -510,7 +527,7 @@ namespace VelroRio.Filter.Delta
 		/// <param name="path"></param>
 		private void SetProject( string path )
 		{
-			m_project = XmlManager.getAttribute(@"Main/Product/" + m_productName, "Project", path);
+			m_project = GetConfigValue("Project", path);
 		}
 
 		/// <summary>
@@ -522,7 +539,7 @@ namespace VelroRio.Filter.Delta
 
 			string name = string.Empty;
 
-			string packageKey = XmlManager.getAttribute( @"Main/VersionInfo", "Package", path );
+			string packageKey = GetConfigPackage(path);
 
 			RegistryConfig.OpenUpdateHKLM(ref key, packageKey + "\\" + m_productName);
 			if (key != null)
@@ -605,7 +622,7 @@ namespace VelroRio.Filter.Delta
 		/// <param name="path"></param>
 		private void SetNewFileVersion( string path )
 		{
-			m_newVersion = XmlManager.getAttribute(@"Main/Product/" + m_productName, "NewVersion", path);
+			m_newVersion = GetConfigValue("NewVersion", path);
 		}
 
 		/// <summary>
@@ -615,7 +632,7 @@ namespace VelroRio.Filter.Delta
 		{
 			// Only the exact True token enables self update; the comparison is case-sensitive,
 			// unlike the check in SetShow.
-			m_SelfUpdate = (XmlManager.getAttribute(@"Main/Product/" + m_productName, "SelfUpdate", path) == _IniPackage.Value.True.ToString()) ? true : false;
+			m_SelfUpdate = (GetConfigValue("SelfUpdate", path) == _IniPackage.Value.True.ToString()) ? true : false;
 		}
 
 		/// <summary>
@@ -626,7 +643,7 @@ namespace VelroRio.Filter.Delta
 		{
 			this.m_alwaysUpdate = false;
 
-			string value = XmlManager.getAttribute( @"Main/Product/" + m_productName, "Update", path );
+			string value = GetConfigValue("Update", path);
 			if ( value.Length > 0 )
 			{
 				if ( value == _IniPackage.Value.Always.ToString() )
@@ -656,7 +673,7 @@ namespace VelroRio.Filter.Delta
 		private void SetShow( string path )
 		{
 			this.m_show = true;
-			string value = XmlManager.getAttribute( @"Main/Product/" + m_productName, "Show", path );
+			string value = GetConfigValue("Show", path);
 			if ( value.Length > 0 )
 			{
 				// Case-insensitive, so "false" and "FALSE" both hide the item.
@@ -672,7 +689,7 @@ namespace VelroRio.Filter.Delta
 		/// </summary>
 		private void SetUpdateInfoUrl(string path)
 		{
-            string url = XmlManager.getAttribute(@"Main/Product/" + m_productName, "Information", path);
+            string url = GetConfigValue("Information", path);
             if (url != String.Empty)
             {
                 // An invalid or relative URL leaves m_updateInfoUri null.
