@@ -21,6 +21,7 @@ namespace VelroRio.Tests
         protected readonly string Installed;
         protected readonly string Expected;
         protected readonly string ServerData;
+        protected const string DemoKey = DemoData.UpdateKey + @"\office";
         protected readonly List<UpdateControlEventArgs> Events = new List<UpdateControlEventArgs>();
         protected Action<UpdateControlEventArgs> OnEvent;
         protected StandInServer Server;
@@ -52,7 +53,12 @@ namespace VelroRio.Tests
         /// </summary>
         protected StandInServer StartServer(string key = "k3y")
         {
-            Server = new StandInServer(ServerData, System.IO.Path.Combine(Root, "cdn"));
+            string cdn = System.IO.Path.Combine(Root, "cdn");
+            if (Directory.Exists(cdn))
+            {
+                Directory.Delete(cdn, true);
+            }
+            Server = new StandInServer(ServerData, cdn);
             Server.Key = key;
             Server.Start();
             return Server;

@@ -616,6 +616,10 @@ namespace EvreRio
                 if (false == updateItem.Except)
                 {
                     FilterInterface filter = updateItem.GetFilter();
+                    if (null == filter)
+                    {
+                        continue;
+                    }
 
                     foreach (object productRaw in filter.GetProductList())
                     {

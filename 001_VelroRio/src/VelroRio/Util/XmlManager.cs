@@ -16,8 +16,9 @@ namespace VelroRio.Util
         
         /// <summary>
         /// 저장된 XML 문서들. key는 문서이름 (Setup, Main, Cache...)
+        /// Keys are file paths, which Windows compares without regard to case.
         /// </summary>
-		private static Dictionary<string, XmlDocument> UpdateInfo = new Dictionary<string, XmlDocument>();
+		private static Dictionary<string, XmlDocument> UpdateInfo = new Dictionary<string, XmlDocument>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// xml 문서의 node(노드)에 대한 모든 리스트를 가져온다.

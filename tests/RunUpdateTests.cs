@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using System.Linq;
+using EvreRio;
+using Microsoft.Win32;
+using UpdateServer;
+using Xunit;
+
+namespace VelroRio.Tests
+{
+    public class RunUpdateTests : EngineTest
+    {
+        private static readonly string[] UpdatedFiles = { "bin/writer.dll", "readme.txt", "log.txt", "calc.dll", "calc.ini" };
+
+        [Fact]
+        public void RunUpdatePatchesTheProductsWritesTheReleaseAndReports()
+        {
+            StartServer();
+            UpdateMain engine = NewEngine();
+            Assert.Equal(UpdateServerResult.OK, engine.Research());
+            Assert.Equal(UpdateServerResult.OK, engine.IsPrepareDoUpdate());
+
+            Assert.Equal(UpdateServerResult.OK, engine.RunUpdate());
+
+            object[] steps = Events.Where(e => e.State == UpdateControlEventArgs.States.Step).Select(e => e.Value).ToArray();
+            Assert.Equal(new object[] { DoUpdateStep.Download, DoUpdateStep.Apply, DoUpdateStep.Finalize, DoUpdateStep.Done }, steps);
+            Assert.Equal(1.0, Events.Last(e => e.State == UpdateControlEventArgs.States.Progress).Value);
+            Assert.Equal(UpdateControlEventArgs.States.Success, Events.Last().State);
+            AssertInstalledEqualsExpected(UpdatedFiles);
+            RegistryKey package = Registry.LocalMachine.OpenSubKey(DemoKey);
+            foreach (RegistryKey key in new[] { package, package.OpenSubKey("Writer"), package.OpenSubKey("Calc") })
+            {
+                Assert.Equal("P901", key.GetValue("Project"));
+                Assert.Equal(2, key.GetValue("Delta"));
+            }
+            Assert.Equal(int.Parse(DateTime.Now.ToString("yyyyMMdd")), Registry.LocalMachine.OpenSubKey(DemoData.UpdateKey).GetValue("LastUpdate"));
+            foreach (string report in new[] { "PATCH", "DOWNLOAD", "UPDATE" })
+            {
+                Assert.Contains(Server.Received, line => line.StartsWith(report + "\t"));
+            }
+
+            engine.Clear();
+            Assert.False(Directory.Exists(Temp));
+            Assert.Equal(UpdateServerResult.Success_No_Update, NewEngine().Research());
+        }
+
+        [Fact]
+        public void DeltaWhoseSourceIsMissingFailsTheRunAndClearKeepsTheTempFolder()
+        {
+            StartServer();
+            UpdateMain engine = NewEngine();
+            engine.Research();
+            File.Delete(Path.Combine(Installed, "calc.dll"));
+
+            Assert.Equal(UpdateServerResult.FALSE, engine.RunUpdate());
+
+            Assert.Equal(UpdateControlEventArgs.States.Error, Events.Last().State);
+            engine.Clear();
+            Assert.True(Directory.Exists(Temp));
+        }
+
+        [Fact]
+        public void NotEnoughDiskSpaceForWhatTheCdnReports()
+        {
+            StartServer();
+            using (FileStream sparse = File.OpenWrite(Path.Combine(Server.PackedFolder, @"Main/Writer/readme.txt")))
+            {
+                sparse.SetLength(new DriveInfo(Installed).TotalSize * 2);
+            }
+            UpdateMain engine = NewEngine();
+            engine.Research();
+
+            Assert.Equal(UpdateServerResult.Error_Not_Enough_Diskspace, engine.IsPrepareDoUpdate());
+        }
+
+        [Fact]
+        public void RunUpdateFirstResearchesWhenNothingWasChecked()
+        {
+            StartServer();
+
+            Assert.Equal(UpdateServerResult.OK, NewEngine().RunUpdate());
+
+            AssertInstalledEqualsExpected(UpdatedFiles);
+        }
+    }
+}
