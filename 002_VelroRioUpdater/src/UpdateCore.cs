@@ -1,4 +1,4 @@
-using VelroRio.Control;
+using EvreRio;
 using System.ServiceProcess;
 using System.Windows;
 using VelroRio.Updater.Properties;

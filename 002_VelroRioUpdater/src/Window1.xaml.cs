@@ -119,7 +119,7 @@ namespace VelroRio.Updater
             this.Dispatcher.UnhandledExceptionFilter += new System.Windows.Threading.DispatcherUnhandledExceptionFilterEventHandler(Dispatcher_UnhandledExceptionFilter);
             AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
 			Boolean notRunLateUpdated = uControlMgr.GetServer().IsAbortUpdate();
-            VelroRio.Control.UpdateLog.WriteLog(true, string.Format("Window_Loaded(): abort: {0}", notRunLateUpdated.ToString()));
+            EvreRio.UpdateLog.WriteLog(true, string.Format("Window_Loaded(): abort: {0}", notRunLateUpdated.ToString()));
             if (notRunLateUpdated)
             {   //아직 업데이트/다운로드가 완료되지 않은 경우 "Continue"페이지로/ 아닌 경우 바로 업데이트 시작
                 SetPage(m_phaseContinue);
@@ -280,7 +280,7 @@ namespace VelroRio.Updater
         /// </summary>
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            VelroRio.Control.UpdateLog.WriteLog(true, "Window_Closing()");
+            EvreRio.UpdateLog.WriteLog(true, "Window_Closing()");
             // ReadyToEnd is set by Terminate, SelfUpdate, an Abort answering WaitSign, or an idle
             // server; it skips the approval and animation checks and closes at once.
             if (m_closeAbortState == _CloseAbortState.ReadyToEnd)
@@ -341,7 +341,7 @@ namespace VelroRio.Updater
             {
                 return;
             }
-            VelroRio.Control.UpdateLog.WriteLog(true, "Window_Closing() 1");
+            EvreRio.UpdateLog.WriteLog(true, "Window_Closing() 1");
             if (this.m_closeAnimationState == _CloseAnimationState.None || this.m_closeAnimationState == _CloseAnimationState.ReadyToEnd)
             {
                 if (this.m_closeAbortState == _CloseAbortState.None || this.m_closeAbortState == _CloseAbortState.ReadyToEnd)
@@ -351,7 +351,7 @@ namespace VelroRio.Updater
                     return;
                 }
             }
-            VelroRio.Control.UpdateLog.WriteLog(true, "Window_Closing() 2");
+            EvreRio.UpdateLog.WriteLog(true, "Window_Closing() 2");
             // Reached when the animation is done but the abort state is still WaitSign; the window
             // stays open until the engine confirms the abort.
             e.Cancel = true;   
@@ -449,6 +449,10 @@ namespace VelroRio.Updater
                     if (this.m_closeAbortState == _CloseAbortState.WaitSign)
                     {
                         m_closeAbortState = _CloseAbortState.ReadyToEnd;
+                        // The close that waited for the engine is carried out once this event is done.
+                        m_idleTimer = new System.Windows.Threading.DispatcherTimer();
+                        m_idleTimer.Tick += new EventHandler(idleTimer_Tick);
+                        m_idleTimer.Start();
                         break;
                     }
                     // 리포트 안함 (No request to report)
@@ -504,7 +508,7 @@ namespace VelroRio.Updater
             }
         }
 
-        public virtual void HandlingEngineNotify(Control.UpdateControlEventArgs e)
+        public virtual void HandlingEngineNotify(EvreRio.UpdateControlEventArgs e)
         {
             if (this.m_currentPhaseData != null)
             {
@@ -577,7 +581,7 @@ namespace VelroRio.Updater
         /// <param name="phaseData"></param>
         private void SetPage(Page.PhaseData phaseData)
         {
-            VelroRio.Control.UpdateLog.WriteLog(true, string.Format("SetPage(): phaseData: {0}", phaseData.ToString()));
+            EvreRio.UpdateLog.WriteLog(true, string.Format("SetPage(): phaseData: {0}", phaseData.ToString()));
 
             BackgroundWorker bw = new BackgroundWorker();
 
@@ -595,10 +599,10 @@ namespace VelroRio.Updater
 
         private void Thread_SetPageFunc(object sender, DoWorkEventArgs e)
         {
-            VelroRio.Control.UpdateLog.WriteLog(true, "Thread_SetPageFunc()");
+            EvreRio.UpdateLog.WriteLog(true, "Thread_SetPageFunc()");
             Page.PhaseData phaseData = (Page.PhaseData)e.Argument;
 
-            VelroRio.Control.UpdateLog.WriteLog(true, string.Format("Thread_SetPageFunc(): phaseData: {0}", phaseData.ToString()));
+            EvreRio.UpdateLog.WriteLog(true, string.Format("Thread_SetPageFunc(): phaseData: {0}", phaseData.ToString()));
             // The previous page is slid out and finished before the new one is set; it is skipped
             // when no page was shown yet.
             if (m_currentPhaseData != null) //이미 보여지고있는 window가 있는 경우
@@ -634,13 +638,13 @@ namespace VelroRio.Updater
 
         public void Function_OpenSlide(int temparg)
         {
-            VelroRio.Control.UpdateLog.WriteLog(true, string.Format("Function_OpenSlide(): m_currentPhaseData: {0}", m_currentPhaseData.ToString()));
+            EvreRio.UpdateLog.WriteLog(true, string.Format("Function_OpenSlide(): m_currentPhaseData: {0}", m_currentPhaseData.ToString()));
             // A phase whose Initialize returns false is skipped and the next one in GetNextPhase
             // order is tried; running past End gives null, which closes the window.
             while (!m_currentPhaseData.Initialize())
             {
                 m_currentPhaseData = GetNextPhase(m_currentPhaseData);
-                VelroRio.Control.UpdateLog.WriteLog(true, string.Format("Function_OpenSlide(): m_currentPhaseData: {0}", m_currentPhaseData));
+                EvreRio.UpdateLog.WriteLog(true, string.Format("Function_OpenSlide(): m_currentPhaseData: {0}", m_currentPhaseData));
                 if (m_currentPhaseData == null)
                     break;
             }
@@ -649,7 +653,7 @@ namespace VelroRio.Updater
 
         private void OpenPhaseUISlide()
         {
-            VelroRio.Control.UpdateLog.WriteLog(true, string.Format("OpenPhaseUISlide(): m_currentPhaseData: {0}", m_currentPhaseData));
+            EvreRio.UpdateLog.WriteLog(true, string.Format("OpenPhaseUISlide(): m_currentPhaseData: {0}", m_currentPhaseData));
             // No phase left to show: the waiting worker is released before Close so it does not
             // block forever.
             if (m_currentPhaseData == null)
@@ -711,7 +715,7 @@ namespace VelroRio.Updater
         /// </summary>
         private void openSlideStory_Completed(object sender, EventArgs e)
         {
-            VelroRio.Control.UpdateLog.WriteLog(true, "openSlideStory_Completed()");
+            EvreRio.UpdateLog.WriteLog(true, "openSlideStory_Completed()");
             MainPage.Initialize(m_currentPhaseData);
             m_currentPhaseData.Begin();
             m_aniCompleteEvent[0].Set();
@@ -725,7 +729,7 @@ namespace VelroRio.Updater
 
         public void Function_CloseSlide(int temparg)
         {
-            VelroRio.Control.UpdateLog.WriteLog(true, string.Format("Function_CloseSlide(): m_currentPhaseData: {0}", m_currentPhaseData.ToString()));
+            EvreRio.UpdateLog.WriteLog(true, string.Format("Function_CloseSlide(): m_currentPhaseData: {0}", m_currentPhaseData.ToString()));
             // End runs before the slide-out and Finialize after it is started; the slide itself
             // completes later through closeSlideStory_Completed.
             m_currentPhaseData.End();
@@ -735,7 +739,7 @@ namespace VelroRio.Updater
 
         private void ClosePhaseUISlide()
         {
-            VelroRio.Control.UpdateLog.WriteLog(true, "ClosePhaseUISlide()");
+            EvreRio.UpdateLog.WriteLog(true, "ClosePhaseUISlide()");
             // Nothing is shown, so there is no animation to wait for and the waiter is released at
             // once.
             if (this.PhaseUIPlacement.Children.Count == 0)
@@ -756,7 +760,7 @@ namespace VelroRio.Updater
 
         private void closeSlideStory_Completed(object sender, EventArgs e)
         {
-            VelroRio.Control.UpdateLog.WriteLog(true, "closeSlideStory_Completed()");
+            EvreRio.UpdateLog.WriteLog(true, "closeSlideStory_Completed()");
             // The width is set back to 0 by hand because the storyboard uses FillBehavior Stop,
             // which makes the grid go back to its set width when the animation ends.
             this.PhaseGrid.Width = 0;

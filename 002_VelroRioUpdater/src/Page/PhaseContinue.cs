@@ -3,7 +3,7 @@ namespace VelroRio.Updater.Page
     using System.Threading;
     using System.Windows;
     using System.Windows.Threading;
-    using VelroRio.Control;
+    using EvreRio;
     using VelroRio.Updater.Properties;
 
     /// <summary>

@@ -2,7 +2,7 @@ namespace VelroRio.Updater.Page
 {
     using System.Windows;
     using System.Windows.Threading;
-    using VelroRio.Control;
+    using EvreRio;
 
     /// <summary>
     /// Base for one wizard step. Every virtual has a neutral default (no buttons but Close, empty

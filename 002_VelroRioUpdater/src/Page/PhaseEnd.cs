@@ -2,7 +2,7 @@ namespace VelroRio.Updater.Page
 {
     using System.Collections;
     using System.Windows;
-    using VelroRio.Control;
+    using EvreRio;
     using VelroRio.Updater.Properties;
 
     /// <summary>
