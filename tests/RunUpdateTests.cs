@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using EvreRio;
@@ -71,6 +72,30 @@ namespace VelroRio.Tests
             engine.Research();
 
             Assert.Equal(UpdateServerResult.Error_Not_Enough_Diskspace, engine.IsPrepareDoUpdate());
+        }
+
+        [Fact]
+        public void RunUpdateByAUserWhoIsNotAdministratorOnlyDownloads()
+        {
+            StartServer();
+            byte[] writer = File.ReadAllBytes(Path.Combine(Installed, "bin/writer.dll"));
+            string home = Path.Combine(Root, "nobody");
+            Directory.CreateDirectory(home);
+            Process.Start("chmod", "-R a+rX " + Root).WaitForExit();
+            Process.Start("chmod", "a+w " + home).WaitForExit();
+            string example = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VelroRioExample.exe");
+            ProcessStartInfo start = new ProcessStartInfo("runuser", string.Format("-u nobody -- env HOME={0} TMPDIR={0} MONO_IOMAP=all MONO_REGISTRY_PATH={1} mono {2}", home, Path.Combine(Root, "registry"), example));
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+
+            using (Process run = Process.Start(start))
+            {
+                Assert.Contains("RunUpdate: OK_Download", run.StandardOutput.ReadToEnd());
+                run.WaitForExit();
+            }
+
+            Assert.Equal(writer, File.ReadAllBytes(Path.Combine(Installed, "bin/writer.dll")));
+            Assert.True(Directory.Exists(Path.Combine(home, @"VelroRio/office/P901/Delta2/Calc")));
         }
 
         [Fact]

@@ -9,7 +9,8 @@ using Microsoft.Win32;
 namespace UpdateServer
 {
     /// <summary>
-    /// Mono's registry store keeps key names in lower case, so the package is named "office" throughout.
+    /// Mono's registry store keeps key names in lower case, so the package is named "office" throughout;
+    /// it writes changed keys to disk a few seconds later, so each key is flushed for the other processes.
     /// root\server is the folder to pack and serve; root\installed\Office the installed package;
     /// root\expected\Office the files as the update must leave them. Writer goes from release P900
     /// through Main, Delta1 and Delta2; Calc, at P901 Delta1, takes Delta2 only.
@@ -62,7 +63,9 @@ namespace UpdateServer
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(UpdateKey))
             {
                 key.SetValue("Protocol", "tcp");
-                key.CreateSubKey(@"_protocol\tcp").SetValue("Path", "localhost");
+                RegistryKey tcp = key.CreateSubKey(@"_protocol\tcp");
+                tcp.SetValue("Path", "localhost");
+                tcp.Flush();
                 RegistryKey office = key.CreateSubKey("office");
                 office.SetValue("Version", "9.0");
                 office.SetValue("Path", installed);
@@ -73,6 +76,8 @@ namespace UpdateServer
                 office.SetValue("Delta", 0, RegistryValueKind.DWord);
                 SetProduct(office, "Writer", Path.Combine(installed, @"bin/writer.dll"), installed, "P900", 0);
                 SetProduct(office, "Calc", Path.Combine(installed, "calc.dll"), installed, "P901", 1);
+                office.Flush();
+                key.Flush();
             }
         }
 
@@ -85,6 +90,7 @@ namespace UpdateServer
             product.SetValue("Visible", "True");
             product.SetValue("Project", project);
             product.SetValue("Delta", delta, RegistryValueKind.DWord);
+            product.Flush();
         }
 
         private static string Build(string name, int build)
