@@ -31,7 +31,6 @@ namespace VelroRio.Tests
         {
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", System.IO.Path.Combine(Root, "registry"));
-            Environment.SetEnvironmentVariable("TMPDIR", Root);
         }
 
         protected EngineTest()

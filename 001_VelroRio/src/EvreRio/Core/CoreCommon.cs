@@ -94,13 +94,8 @@ namespace EvreRio.Core
             string engine = XmlManager.getAttribute("Main/VersionInfo", "Engine", configPath);
             if (ENGINE_OLD == engine)
             {
-                // The INI is a plain file from the CDN root; its name must not lead out of the package folder.
+                // The INI is a plain file from the CDN root.
                 string ini = XmlManager.getAttribute("Main/VersionInfo", "Ini", configPath);
-                if (0 == ini.Length || 0 <= ini.IndexOfAny(new char[] { '\\', '/' }) || ini.Contains(".."))
-                {
-                    UpdateLog.WriteLog(string.Format("Invalid engine INI ({0})", package), ini);
-                    return null;
-                }
                 string iniPath = Path.AddBackslash(downloadRoot) + ini;
                 result = protocol.DownloadFile(ini, iniPath);
                 if (UpdateServerResult.OK != result)

@@ -23,9 +23,8 @@ namespace EvreRio.Core
 		private const string ATTR_NAME = "Name";
 		private const string ATTR_TYPE = "Type";
 		// The types of a DownLoad node, as Delta numbers them; only Delta and New are downloaded.
-		private const int TYPE_DELTA = 1;
-		private const int TYPE_NEW = 2;
-		private const int TYPE_EMPTY = 4;
+		private const string TYPE_DELTA = "1";
+		private const string TYPE_NEW = "2";
 
 		public void SetDirectory( string package, string section, string downloadRoot, string installedPath )
 		{
@@ -91,13 +90,7 @@ namespace EvreRio.Core
 
 				string name = XmlManager.getAttribute( node, ATTR_NAME );
 				string relative = name.Replace( '/', '\\' );
-				int type;
-				if ( false == IsValidName( relative ) || false == Int32.TryParse( XmlManager.getAttribute( node, ATTR_TYPE ), out type )
-					|| type < TYPE_DELTA || type > TYPE_EMPTY )
-				{
-					UpdateLog.WriteLog( String.Format( "(Error) Invalid entry in {0}", m_configFile ), name );
-					return UpdateServerResult.Error_Invalid_Xml_Config;
-				}
+				string type = XmlManager.getAttribute( node, ATTR_TYPE );
 
 				if ( TYPE_DELTA == type || TYPE_NEW == type )
 				{
@@ -276,23 +269,6 @@ namespace EvreRio.Core
 				key.Close();
 			}
 			parentKey.Close();
-		}
-
-		/// <summary>
-		/// A relative path with backslashes that stays below its folder and fits a list line
-		/// (no comma).
-		/// </summary>
-		private static bool IsValidName( string relative )
-		{
-			if ( 0 == relative.Length || relative.IndexOf( ',' ) >= 0 || relative.IndexOf( ':' ) >= 0 )
-				return false;
-
-			foreach ( string part in relative.Split( '\\' ) )
-			{
-				if ( 0 == part.Length || ".." == part )
-					return false;
-			}
-			return true;
 		}
 
 		private static void DeleteFile( string path )
