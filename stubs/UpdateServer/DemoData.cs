@@ -1,5 +1,5 @@
 // Part of the stand-in for the update server: lays down a demo data set, the server's plain configs
-// and files (with xdelta3 patches made here), an installed package "Office" and its registry keys.
+// and files (with xdelta3 patches made here), an installed package "office" and its registry keys.
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -1,4 +1,4 @@
-// A stand-in for the update server: packs a folder of plain files into the CDN layout (GAPS section 2),
+// A stand-in for the update server: packs a folder of plain files into the CDN layout that the engine reads,
 // serves it over HTTP on 127.0.0.1 and answers the update server's TCP lines.
 using System;
 using System.Collections.Generic;
