@@ -104,9 +104,10 @@ namespace VelroRio.Packet
 		}
 
 		/// <summary>
-		/// Copies the body into localPath; a partial file (fewer bytes than Content-Length) is removed.
+		/// Copies the body of a download (HTTP or FTP) into localPath; a partial file (fewer bytes
+		/// than Content-Length) is removed.
 		/// </summary>
-		static UpdateServerResult Save( HttpWebResponse response, string localPath )
+		internal static UpdateServerResult Save( WebResponse response, string localPath )
 		{
 			FileStream file;
 			try

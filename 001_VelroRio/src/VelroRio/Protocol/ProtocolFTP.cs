@@ -6,6 +6,7 @@ using System.Text;
 
 using EvreRio;
 using VelroRio.Util;
+using VelroRio.Packet;
 
 namespace VelroRio.Protocol
 {
@@ -89,43 +90,8 @@ namespace VelroRio.Protocol
 
 			using ( response )
 			{
-				FileStream file;
-				try
-				{
-					string folder = System.IO.Path.GetDirectoryName( localPath );
-					if ( !String.IsNullOrEmpty( folder ) )
-						Directory.CreateDirectory( folder );
-					Util.Path.UncheckReadonly( localPath );
-					file = new FileStream( localPath, FileMode.Create, FileAccess.Write );
-				}
-				catch ( Exception ex )
-				{
-					UpdateLog.WriteLog( "ProtocolFTP.DownloadFile " + localPath, ex.Message );
-					return UpdateServerResult.Error_Invalid_Local_Path;
-				}
-
-				try
-				{
-					using ( file )
-					{
-						response.GetResponseStream().CopyTo( file );
-					}
-					return UpdateServerResult.Success;
-				}
-				catch ( Exception ex )
-				{
-					UpdateLog.WriteLog( "ProtocolFTP.DownloadFile " + url, ex.Message );
-				}
+				return HttpService.Save( response, localPath );
 			}
-
-			try
-			{
-				File.Delete( localPath );
-			}
-			catch ( Exception )
-			{
-			}
-			return UpdateServerResult.Error_Unknown_Update_Server;
 		}
 
 		public override bool IsExist( string filepath )
