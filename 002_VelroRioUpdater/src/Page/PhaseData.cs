@@ -116,6 +116,21 @@ namespace VelroRio.Updater.Page
         }
 
         /// <summary>
+        /// Ends the step for the engine's closing notice: Error and Abort carry the result's message,
+        /// and after the user closed the window any end is Abort, which the closing window waits for.
+        /// </summary>
+        protected void RaiseEvent_EngineEnded(UpdateControlEventArgs e, PageEventArgs.States state, bool closeApproved)
+        {
+            UpdateLog.WriteLog(true, string.Format("{0}: {1} {2}", GetPhase(), e.State, e.Result));
+            string message = "";
+            if (e.State == UpdateControlEventArgs.States.Error || e.State == UpdateControlEventArgs.States.Abort)
+            {
+                message = PageUtil.ErrorCodeToMessage(e.Result);
+            }
+            RaiseEvent_Ended(this, closeApproved ? PageEventArgs.States.Abort : state, message);
+        }
+
+        /// <summary>
         /// The event is raised with this as sender, not the sender argument.
         /// </summary>
         protected void SetProgressValue(PhaseData sender, double value)

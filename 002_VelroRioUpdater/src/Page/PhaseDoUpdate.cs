@@ -141,7 +141,6 @@ namespace VelroRio.Updater.Page
             }
 
             PageEventArgs.States state;
-            string message = "";
             switch (e.State)
             {
                 case UpdateControlEventArgs.States.Progress:
@@ -174,27 +173,18 @@ namespace VelroRio.Updater.Page
 
                 case UpdateControlEventArgs.States.Error:
                     state = PageEventArgs.States.Error;
-                    message = PageUtil.ErrorCodeToMessage(e.Result);
                     break;
 
                 case UpdateControlEventArgs.States.Abort:
                     state = PageEventArgs.States.Abort;
-                    message = PageUtil.ErrorCodeToMessage(e.Result);
                     break;
 
                 default:
                     return;
             }
 
-            UpdateLog.WriteLog(true, string.Format("PhaseDoUpdate: {0} {1}", e.State, e.Result));
             m_ended = true;
-            // After the user closed the window any end is reported as Abort, which is what the
-            // closing window waits for.
-            if (m_closeApproved)
-            {
-                state = PageEventArgs.States.Abort;
-            }
-            RaiseEvent_Ended(this, state, message);
+            RaiseEvent_EngineEnded(e, state, m_closeApproved);
         }
 
         private static string GetStepMessage(DoUpdateStep step)
