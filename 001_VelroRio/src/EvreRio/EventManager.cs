@@ -43,8 +43,7 @@ namespace EvreRio
 			DeltaFail,
 
 			Download,
-			SelfUpdate,
-			Result
+			SelfUpdate
 		};
 
 		private States				m_State;

@@ -35,7 +35,7 @@ namespace VelroRio.Updater.Page
         {
             switch (e.State)
             {
-                case UpdateControlEventArgs.States.Result:
+                case UpdateControlEventArgs.States.Error:
                     // Set before the event is raised, so it is already true while the Ended
                     // handlers run.
                     m_threadEventRaise_NoAbort = true;
