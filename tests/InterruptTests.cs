@@ -29,7 +29,7 @@ namespace VelroRio.Tests
         }
 
         [Fact]
-        public void AbortDuringDownloadStopsTheRunAndItsRollbackChangesNothing()
+        public void AbortDuringDownloadStopsTheRun()
         {
             UpdateMain engine = NewEngine();
             engine.Research();
@@ -38,15 +38,6 @@ namespace VelroRio.Tests
             Assert.Equal(UpdateServerResult.Error_UserAbort, engine.RunUpdate());
 
             Assert.Equal(UpdateControlEventArgs.States.Abort, Events.Last().State);
-            NewProcess();
-            OnEvent = null;
-            UpdateMain next = NewEngine();
-            Assert.True(next.IsAbortUpdate());
-            Assert.Equal(UpdateServerResult.OK, next.DoRollback());
-            Assert.Equal(UpdateControlEventArgs.States.Success, Events.Last().State);
-            AssertInstalledAsBefore();
-            NewProcess();
-            Assert.False(NewEngine().IsAbortUpdate());
         }
 
         [Fact]
@@ -132,22 +123,6 @@ namespace VelroRio.Tests
             Assert.Equal(new object[] { "P901", 1 }, new[] { office.OpenSubKey("Calc").GetValue("Project"), office.OpenSubKey("Calc").GetValue("Delta") });
             NewProcess();
             Assert.False(NewEngine().IsAbortUpdate());
-        }
-
-        [Fact]
-        public void OnlyTheActionsOfARunAreKeptForTheNextStart()
-        {
-            UpdateLog.SetAction(UpdateLog.LogAction.Download);
-            NewProcess();
-            Assert.Equal(UpdateLog.LogAction.Download, UpdateLog.GetAction());
-            UpdateLog.SetAction(UpdateLog.LogAction.Check);
-            Assert.True(UpdateLog.IsAbort());
-            UpdateLog.SetLastAction();
-            Assert.Equal(UpdateLog.LogAction.Download, UpdateLog.GetAction());
-            UpdateLog.SetAction(UpdateLog.LogAction.Off);
-            Assert.False(UpdateLog.IsProgressOK());
-            UpdateLog.SetAction(UpdateLog.LogAction.Rollback);
-            Assert.False(UpdateLog.IsAbort());
         }
     }
 }

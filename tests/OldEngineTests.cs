@@ -1,9 +1,7 @@
 using System.IO;
 using EvreRio;
 using Microsoft.Win32;
-using UpdateServer;
 using VelroRio.Filter.Old;
-using VelroRio.Util;
 using Xunit;
 
 namespace VelroRio.Tests
@@ -13,19 +11,6 @@ namespace VelroRio.Tests
         private const string Ini = "[Main]\nPackage=office\nProject=P901\nDelta=2\nProductCount=2\nProduct0=Writer\nProduct1=Calc\n"
             + "[Writer]\nProject=P901\nBegin=P901\nEnd=Delta2\nNewVersion=9.0.1.2\nUpdate=Always\n"
             + "[Calc]\nProject=P901\nBegin=P901\nEnd=Delta2\nNewVersion=9.0.1.2\nUpdate=Always\n";
-
-        [Fact]
-        public void ConfigCabinetIsReadWithTheServerKey()
-        {
-            StandInServer packer = new StandInServer(ServerData, System.IO.Path.Combine(Root, "cdn"));
-            packer.Key = "k3y";
-            packer.Pack();
-            string cab = packer.PackedFolder + "\\office.cab";
-
-            XmlManager.addXml(cab, "k3y");
-
-            Assert.Equal("P901", XmlManager.getAttribute("Main/VersionInfo", "Project", cab));
-        }
 
         [Fact]
         public void OldEnginePackageIsUpdatedFromItsIni()

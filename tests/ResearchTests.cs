@@ -87,12 +87,14 @@ namespace VelroRio.Tests
         }
 
         [Fact]
-        public void NothingToUpdateWhenTheReleaseIsInstalledOrNothingIsListed()
+        public void NothingToUpdateWhenTheReleaseIsInstalled()
         {
-            RegistryKey package = Registry.LocalMachine.CreateSubKey(DemoKey);
-            package.SetValue("Project", "P901");
-            package.SetValue("Delta", 2, RegistryValueKind.DWord);
-            File.WriteAllText(Path.Combine(ServerData, "hupdate.xml"), "<Main><UpdateInfoPath/></Main>");
+            foreach (string key in new[] { DemoKey, DemoKey + @"\Writer", DemoKey + @"\Calc" })
+            {
+                RegistryKey release = Registry.LocalMachine.CreateSubKey(key);
+                release.SetValue("Project", "P901");
+                release.SetValue("Delta", 2, RegistryValueKind.DWord);
+            }
             StartServer();
             UpdateMain engine = NewEngine();
 

@@ -30,8 +30,7 @@ namespace EvreRio.Core
 		{
 			m_package = package;
 			m_section = section;
-			m_downloadRoot = downloadRoot;
-			m_installedPath = ( null == installedPath ) ? string.Empty : installedPath;
+			m_installedPath = installedPath;
 		}
 
 		/// <summary>
@@ -282,7 +281,6 @@ namespace EvreRio.Core
 
 		private string		m_package = string.Empty;
 		private string		m_section = string.Empty;
-		private string		m_downloadRoot = string.Empty;
 		private string		m_installedPath = string.Empty;
 		private string		m_product = string.Empty;
 		private string		m_configFile = string.Empty;

@@ -18,7 +18,7 @@ namespace EvreRio.Prepare
 		public void AddTarget( object product )
 		{
 			IPrdocutItemBase item = product as IPrdocutItemBase;
-			if ( null == item || true == item.IsRemoveMark() )
+			if ( true == item.IsRemoveMark() )
 				return;
 
 			string path = item.GetInstalledPath();

@@ -22,11 +22,7 @@ namespace VelroRio.Filter
         bool IsInstalled();
         bool IsNewReleae();
         bool IsEnableUserSelect();
-        bool IsAlwaysUpdate();
         bool IsShowItem();
-        bool IsAddition();
-        bool GetSelfUpdate();
         bool IsRemoveMark();
-        void EnableRemoveMark(bool enable);
     }
 }

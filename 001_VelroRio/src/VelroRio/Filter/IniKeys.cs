@@ -7,7 +7,7 @@ namespace VelroRio.Filter
     internal class _IniPackage
     {
         public enum Section { Main }
-        public enum Key { Package, ProductCount, Product, Project, Begin, End, NewVersion, Update, Show, UserSelect, Delta }
+        public enum Key { Package, ProductCount, Product, Project, Delta }
         public enum Value { True, False, Always, New, Addition, Disable }
     }
 

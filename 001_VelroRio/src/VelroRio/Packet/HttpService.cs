@@ -19,11 +19,6 @@ namespace VelroRio.Packet
 		/// </summary>
 		public static UpdateServerResult Download( string url, string localPath )
 		{
-			if ( String.IsNullOrEmpty( url ) )
-				return UpdateServerResult.Error_Invalid_Download_Path;
-			if ( String.IsNullOrEmpty( localPath ) )
-				return UpdateServerResult.Error_Invalid_Local_Path;
-
 			HttpWebResponse response = null;
 			try
 			{

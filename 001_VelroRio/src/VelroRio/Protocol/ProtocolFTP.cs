@@ -94,12 +94,6 @@ namespace VelroRio.Protocol
 			}
 		}
 
-		public override bool IsExist( string filepath )
-		{
-			long length = 0;
-			return IsExist( filepath, out length );
-		}
-
 		/// <summary>
 		/// FTP SIZE of the file; false where the server has no such file or can't be reached.
 		/// </summary>
@@ -198,7 +192,7 @@ namespace VelroRio.Protocol
 
 		public override void SetCDN( string cdnPath )
 		{
-			m_cdnPath = cdnPath ?? String.Empty;
+			m_cdnPath = cdnPath;
 		}
 
 		public override string GetKey()
@@ -208,7 +202,7 @@ namespace VelroRio.Protocol
 
 		public override void SetKey( string encodingKey )
 		{
-			m_encodingKey = encodingKey ?? String.Empty;
+			m_encodingKey = encodingKey;
 		}
 
 		/// <summary>
@@ -257,10 +251,6 @@ namespace VelroRio.Protocol
 				ftpInfo.Close();
 			}
 			return ftpPath;
-		}
-
-		public ProtocolFTP()
-		{
 		}
 
 		readonly string		REGISTRY_SUBKEY = "_protocol\\ftp";

@@ -58,7 +58,7 @@ namespace VelroRio.Util
     /// </summary>
     internal class _RegistryUpdateMain
     {
-        public enum Key { Protocol, LastUpdate }
+        public enum Key { LastUpdate }
     }
 
     /// <summary>
@@ -74,7 +74,7 @@ namespace VelroRio.Util
     /// </summary>
     internal class _RegistryPackage
     {
-        public enum Key { Version, Path, ProductName, ProductName_Enu, ProductVersion, Pidkey, Project, Delta }
+        public enum Key { Version, Path, ProductName, ProductName_Enu, Project, Delta }
     }
 
     /// <summary>
@@ -82,6 +82,6 @@ namespace VelroRio.Util
     /// </summary>
     internal class _RegistryProduct
     {
-        public enum Key { FilePath, Path, Name, Name_Enu, Visible, Project, Delta }
+        public enum Key { FilePath, Path, Project, Delta }
     }
 }

@@ -50,7 +50,7 @@ namespace VelroRio.Filter.Delta
         public override void ExceptItem(Object removeSelect, bool except)
         {
             // Only items of this product list get the remove mark.
-            if (null != m_productList && 0 <= m_productList.IndexOf(removeSelect))
+            if (0 <= m_productList.IndexOf(removeSelect))
             {
                 DeltaProductItem item = removeSelect as DeltaProductItem;
                 item.EnableRemoveMark(except);
@@ -62,14 +62,11 @@ namespace VelroRio.Filter.Delta
         /// </summary>
         public override bool GetSelfUpdate()
         {
-            if (null != m_productList)
+            foreach (DeltaProductItem item in m_productList)
             {
-                foreach (DeltaProductItem item in m_productList)
+                if (item.GetSelfUpdate())
                 {
-                    if (item.GetSelfUpdate())
-                    {
-                        return true;
-                    }
+                    return true;
                 }
             }
             return false;
