@@ -79,8 +79,8 @@ namespace VelroRio.Updater.Page
                 return;
             }
 
-            // Any other non-success result leaves the guard set, so further clicks are ignored and
-            // the page neither ends nor reports.
+            // Other results leave the guard set: after the engine's Error notice, EngineNotifyResult
+            // has already ended the page; a prepare failure raises none and leaves the page as it is.
             if (updateResult == UpdateServerResult.Success)
             {
                 if (clickBtnID == PhaseData.VisibleButton.Yes)

@@ -57,9 +57,6 @@ namespace VelroRio.Packet
 		public static bool IsExist( string url, out long length )
 		{
 			length = 0;
-			if ( String.IsNullOrEmpty( url ) )
-				return false;
-
 			try
 			{
 				HttpWebRequest request = CreateRequest( url, WebRequestMethods.Http.Head );
