@@ -110,6 +110,11 @@ namespace VelroRio.Tests
             {
                 Server.Dispose();
             }
+            // A run a test stopped would otherwise be resumed by the next start, such as the README's example.
+            if (Directory.Exists(Temp))
+            {
+                Directory.Delete(Temp, true);
+            }
         }
     }
 }
