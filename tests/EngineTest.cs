@@ -36,10 +36,7 @@ namespace VelroRio.Tests
         protected EngineTest()
         {
             Temp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "VelroRio");
-            if (Directory.Exists(Temp))
-            {
-                Directory.Delete(Temp, true);
-            }
+            DeleteTemp();
             DemoData.Lay(Root);
             Installed = System.IO.Path.Combine(Root, "installed", "Office");
             Expected = System.IO.Path.Combine(Root, "expected", "Office");
@@ -111,6 +108,11 @@ namespace VelroRio.Tests
                 Server.Dispose();
             }
             // A run a test stopped would otherwise be resumed by the next start, such as the README's example.
+            DeleteTemp();
+        }
+
+        private void DeleteTemp()
+        {
             if (Directory.Exists(Temp))
             {
                 Directory.Delete(Temp, true);
