@@ -124,5 +124,33 @@ namespace VelroRio.Tests
             NewProcess();
             Assert.False(NewEngine().IsAbortUpdate());
         }
+
+        [Fact]
+        public void RollbackRestoresRegistryValuesOfEveryKindAfterAValueThatWasNeverCreated()
+        {
+            RegistryKey key = Registry.LocalMachine.CreateSubKey(DemoKey + @"\Kinds");
+            key.SetValue("Multi", new[] { "a", "b" }, RegistryValueKind.MultiString);
+            key.SetValue("Bytes", new byte[] { 0, 10, 13, 255 }, RegistryValueKind.Binary);
+            key.SetValue("Lines", "first\r\nsecond");
+            key.SetValue("Expand", @"%HOME%\bin", RegistryValueKind.ExpandString);
+            Directory.CreateDirectory(Temp);
+            VelroRio.Core.Rollback rollback = new VelroRio.Core.Rollback(Temp);
+            rollback.AddRegistryValue(key, "Missing");
+            rollback.AddRegistry(key);
+            foreach (string name in key.GetValueNames())
+            {
+                key.SetValue(name, "changed");
+            }
+
+            rollback.DoRollback();
+
+            key = Registry.LocalMachine.OpenSubKey(DemoKey + @"\Kinds");
+
+            Assert.Equal(new[] { "a", "b" }, key.GetValue("Multi"));
+            Assert.Equal(new byte[] { 0, 10, 13, 255 }, key.GetValue("Bytes"));
+            Assert.Equal("first\r\nsecond", key.GetValue("Lines"));
+            Assert.Equal(@"%HOME%\bin", key.GetValue("Expand", null, RegistryValueOptions.DoNotExpandEnvironmentNames));
+            Assert.Equal(RegistryValueKind.ExpandString, key.GetValueKind("Expand"));
+        }
     }
 }

@@ -74,7 +74,7 @@ namespace VelroRio.Tests
         public void NewReleaseIsListedWithoutFilterAndBlocksTheRun()
         {
             string main = Path.Combine(ServerData, "hupdate.xml");
-            File.WriteAllText(main, File.ReadAllText(main).Replace("<UpdateInfoPath>", "<NewRelease Name=\"viewer\"/><UpdateInfoPath>"));
+            File.WriteAllText(main, File.ReadAllText(main).Replace("<UpdateInfoPath>", "<NewRelease Name=\"viewer\"/><UpdateInfoPath><viewer URL=\"http://localhost/viewer\"/>"));
             StartServer();
             UpdateMain engine = NewEngine();
 
@@ -82,8 +82,10 @@ namespace VelroRio.Tests
 
             UpdateItem viewer = engine.GetUpdateList().Cast<UpdateItem>().Single(p => p.GetProduct() == "viewer");
             Assert.True(viewer.IsNewRelease());
+            Assert.Equal("http://localhost/viewer", viewer.GetUpdateInfoUri().ToString());
             Assert.Null(viewer.GetFilter());
             Assert.Equal(UpdateServerResult.Error_Cannot_Create_Update_Engnie, engine.IsPrepareDoUpdate());
+            Assert.Equal(UpdateServerResult.Error_Cannot_Create_Update_Engnie, engine.RunUpdate());
         }
 
         [Fact]
@@ -106,6 +108,7 @@ namespace VelroRio.Tests
         [Fact]
         public void InstallListShowsTheInstalledPackageAndProducts()
         {
+            Registry.LocalMachine.OpenSubKey(DemoKey + @"\Calc", true).DeleteValue("Visible");
             StartServer();
             UpdateMain engine = NewEngine();
             engine.Research();
@@ -116,6 +119,7 @@ namespace VelroRio.Tests
             Assert.Equal("http://localhost/office", installed.GetUpdateInfoUri().ToString());
             string[] names = installed.GetProductList().Cast<InstallItem.InstallProduct>().Select(p => p.Name).OrderBy(n => n).ToArray();
             Assert.Equal(new[] { "Calc", "Writer" }, names);
+            Assert.All(installed.GetProductList().Cast<InstallItem.InstallProduct>(), p => Assert.True(p.Visible));
         }
     }
 }

@@ -56,8 +56,21 @@ namespace VelroRio.Tests
             Assert.Equal(UpdateServerResult.FALSE, engine.RunUpdate());
 
             Assert.Equal(UpdateControlEventArgs.States.Error, Events.Last().State);
+            Assert.Equal("0", Server.Received.Single(line => line.StartsWith("UPDATE\t")).Split('\t').Last());
             engine.Clear();
             Assert.True(Directory.Exists(Temp));
+        }
+
+        [Fact]
+        public void DeltaIntoAnotherFolderFailsWhereItDoesNotApplyToTheSource()
+        {
+            string delta = Path.Combine(Root, "delta");
+            Directory.CreateDirectory(delta);
+            File.Copy(Path.Combine(ServerData, @"Delta1/Writer/bin/writer.dll"), Path.Combine(delta, "calc.dll"), true);
+            string list = Path.Combine(Root, "delta.lst");
+            File.WriteAllText(list, ",calc.dll,1\n");
+
+            Assert.Equal(UpdateServerResult.Error_Cannot_Apply_Delta, new EvreRio.Core.Delta().Patch(Installed, Path.Combine(Root, "patched"), delta, list));
         }
 
         [Fact]

@@ -284,6 +284,7 @@ namespace EvreRio
                         if (null != exeOption)
                         {
                             obj = exeOption.GetValue("NorthAmerica");
+                            exeOption.Close();
                         }
 
                         if (null != obj && !ss.Contains("update_en"))
@@ -309,6 +310,7 @@ namespace EvreRio
                             if (null != exeOption)
                             {
                                 obj = exeOption.GetValue("NorthAmerica");
+                                exeOption.Close();
                             }
                             if (null != obj)
                             {
@@ -326,6 +328,7 @@ namespace EvreRio
                                     {
                                         lcid = (int)lcidObject;
                                     }
+                                    invocation.Close();
                                     switch (lcid)
                                     {
                                         case 1033://en-US
@@ -383,16 +386,18 @@ namespace EvreRio
                                         try
                                         {
                                             appVisible = subKey.GetValue("Visible").ToString();
+                                            bVisible = appVisible == "True" ? true : false;
                                         }
                                         catch
                                         {
                                             bVisible = true;
                                         }
-                                        bVisible = appVisible == "True" ? true : false;
                                         prod.AddProduct(appName, appVersion, uri, bVisible);
                                     }
+                                    subKey.Close();
                                 }
                             }
+                            curProdSubKey.Close();
                             productList.Add(prod);
                         }
                     }
@@ -489,7 +494,7 @@ namespace EvreRio
                     {
                         if (Path.IsIncludedPath(path, target))
                         {
-                            UpdateLog.WriteLog(false, string.Format("No exit {0}, " + target, path), UpdateServerResult.Not_Set);
+                            UpdateLog.WriteLog(false, string.Format("No exit {0}, {1}", path, target), UpdateServerResult.Not_Set);
                             return false;
                         }
                     }
@@ -511,7 +516,7 @@ namespace EvreRio
                                         {
                                             if (Path.IsIncludedPath(path, target))
                                             {
-                                                UpdateLog.WriteLog(false, string.Format("No exit {0}, " + target, path), UpdateServerResult.Not_Set);
+                                                UpdateLog.WriteLog(false, string.Format("No exit {0}, {1}", path, target), UpdateServerResult.Not_Set);
                                                 return false;
                                             }
                                         }
@@ -531,15 +536,17 @@ namespace EvreRio
         private string GetMainModuleFilepath(int processId)
         {
             string wmiQueryString = "SELECT ProcessId, ExecutablePath FROM Win32_Process WHERE ProcessId = " + processId;
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(wmiQueryString);
-
-            string retString;
-            foreach (ManagementObject mo in searcher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(wmiQueryString))
+            using (ManagementObjectCollection results = searcher.Get())
             {
-                object temp = mo["ExecutablePath"];
-                retString = temp.ToString();
-                return retString;
-	        }
+                string retString;
+                foreach (ManagementObject mo in results)
+                {
+                    object temp = mo["ExecutablePath"];
+                    retString = temp.ToString();
+                    return retString;
+                }
+            }
             return null;
         }
 
@@ -593,7 +600,7 @@ namespace EvreRio
                         {
                             if (Path.IsIncludedPath(path, target))
                             {
-                                UpdateLog.WriteLog(false, string.Format("IE No exit {0}, " + target, path), UpdateServerResult.Not_Set);
+                                UpdateLog.WriteLog(false, string.Format("IE No exit {0}, {1}", path, target), UpdateServerResult.Not_Set);
                                 return false;
 
                             }
@@ -672,7 +679,7 @@ namespace EvreRio
                     string ip2 = SystemInfo.GetIP();
                     foreach (UpdateItem temp in m_packageList)
                     {
-                        m_protocol.ReportDownloadStatus(uniqueID2 + ";" + ip2, temp.GetInstallVersion(), temp.GetUpdateVersion(), true, 10);
+                        m_protocol.ReportUpdateStatus(uniqueID2 + ";" + ip2, temp.GetInstallVersion(), temp.GetUpdateVersion(), false, 10);
                     }
                     break;
             }
@@ -951,6 +958,7 @@ namespace EvreRio
             if (!targetCab.IsFileCabinet(localCabFile, out localCabInfo))
             {
                 UpdateLog.WriteLog(string.Format("Error. Apply SelfUpdate cabinet fail ({0})", localCabFile), UpdateServerResult.Error_No_Cabinet_File);
+                return;
             }
 
             try
@@ -962,6 +970,7 @@ namespace EvreRio
             {
                 UpdateLog.WriteLog(string.Format("Error Message 1. Cannot apply SelfUpdate cabinet file : {0}", localCabPath), UpdateServerResult.Error_Cannot_Apply_Cabinet);
                 UpdateLog.WriteLog(string.Format("Error Message 2. Exeception : {0}", ex.Message), UpdateServerResult.Error_Cannot_Apply_Cabinet);
+                return;
             }
 
 

@@ -148,9 +148,11 @@ namespace EvreRio.Core
                     UpdateLog.WriteLog(true, "DEBUG: in CoreResearch.GetUpdateList(). PackageList.Count == 0", UpdateServerResult.OK);
                 }
             }
-            // Runs for every outcome, including self-update, so new releases may be added after
-            // the self-update package.
-            this.MakeNewList(updateXmlPath, ref PackageList);
+            // A self-update stays alone in the list; every other outcome gets the new releases too.
+            if (nReturn != UpdateServerResult.OK_SelfUpdate)
+            {
+                this.MakeNewList(updateXmlPath, ref PackageList);
+            }
             if (this.IsAbortedRun())
             {
                 return UpdateServerResult.Error_UserAbort;
@@ -208,6 +210,7 @@ namespace EvreRio.Core
                     if (hkey != null)
                     {
                         regValue = hkey.GetValue("NorthAmerica");
+                        hkey.Close();
                     }
                     if (regValue != null && !path.Contains("update_en"))
                     {
@@ -272,7 +275,7 @@ namespace EvreRio.Core
                 UpdateItem new_package = new UpdateItem();
                 new_package.InitializeNewPackage(product, updateXmlPath);
                 Uri updateInfoUri = null;
-                String infoUri = INIManager.GetString((Object)_IniMain.Section.UpdateInfoPath, (Object)product, string.Empty, updateXmlPath);
+                String infoUri = XmlManager.getAttribute("Main/UpdateInfoPath/" + product, "URL", updateXmlPath);
                 Uri.TryCreate(infoUri, UriKind.Absolute, out updateInfoUri);
                 // Unlike the other paths, a null URI is passed on here when parsing fails.
                 new_package.SetUpdaetInfoUri(updateInfoUri);

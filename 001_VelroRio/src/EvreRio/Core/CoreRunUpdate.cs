@@ -264,8 +264,9 @@ namespace EvreRio.Core
 				switch( step )
 				{
 					case DoUpdateStep.Download:
-						// A null filter here would throw, although the download step itself
-						// rejects null filters.
+						// A package without a filter counts nothing; the download step returns its error.
+						if ( null == updateItem.GetFilter() )
+							break;
 						foreach( IPrdocutItemBase item in updateItem.GetFilter().GetProductList() )
 						{
 							if ( false == item.IsRemoveMark() )
@@ -439,9 +440,11 @@ namespace EvreRio.Core
 
 			UpdateLog.WriteLog( "(Begin) Finialize Solution", productList.PackageName  );
 
-			// This finalizes every phase in m_processPhase, not only those of this item's package.
 			foreach(DeltaPhase dPhase in m_processPhase)
 			{
+				if ( item.GetProduct() != dPhase.GetPackage() )
+					continue;
+
 				dPhase.Finialize();
 			}
 

@@ -90,32 +90,38 @@ namespace EvreRio.Core
         {
             StreamReader sr = new StreamReader(deltaListFile);
 
-            string sLine = string.Empty;
-            while (!sr.EndOfStream)
+            try
             {
-                sLine = sr.ReadLine();
+                string sLine = string.Empty;
+                while (!sr.EndOfStream)
+                {
+                    sLine = sr.ReadLine();
 
-                _DeltaStruct ds = new _DeltaStruct();
-                int start = 0, end = 0;
-                int iType = 1;
+                    _DeltaStruct ds = new _DeltaStruct();
+                    int start = 0, end = 0;
+                    int iType = 1;
 
-                end = sLine.IndexOf(",", start);
-                // Because start is 0, the length end equals the offset; a line without a comma
-                // makes end -1 and Substring throws.
-                ds.wsDDir = sLine.Substring(start, end);
-                start = end + 1;
-                end = sLine.IndexOf(",", start);
-                ds.wsDFile = sLine.Substring(start, end - start);
-                start = end + 1;
-                // A non-numeric type field throws here; an unknown number still casts to
-                // _PathTypes and falls through the switch without doing anything.
-                iType = Int32.Parse(sLine.Substring(start));
-                ds.dwType = (_PathTypes)iType;
+                    end = sLine.IndexOf(",", start);
+                    // Because start is 0, the length end equals the offset; a line without a comma
+                    // makes end -1 and Substring throws.
+                    ds.wsDDir = sLine.Substring(start, end);
+                    start = end + 1;
+                    end = sLine.IndexOf(",", start);
+                    ds.wsDFile = sLine.Substring(start, end - start);
+                    start = end + 1;
+                    // A non-numeric type field throws here; an unknown number still casts to
+                    // _PathTypes and falls through the switch without doing anything.
+                    iType = Int32.Parse(sLine.Substring(start));
+                    ds.dwType = (_PathTypes)iType;
 
-                m_applyList.Add(ds);
+                    m_applyList.Add(ds);
+                }
             }
-            // This is not reached if a line fails to parse, so the reader stays open in that case.
-            sr.Close();
+            finally
+            {
+                // Also when a line fails to parse, so the list file is not left open.
+                sr.Close();
+            }
         }
 
         private UpdateServerResult LoopPatch()
@@ -242,6 +248,7 @@ namespace EvreRio.Core
                 if (bRet == false)
                 {
                     UpdateLog.WriteLog("Delta Patch", string.Format("Fail Delta mode. Apply Error  {0}", fromFile));
+                    fl.Attributes = fa;
                     return UpdateServerResult.Error_Cannot_Apply_Delta;
                 }
 
@@ -260,15 +267,17 @@ namespace EvreRio.Core
                     {
                         UpdateLog.WriteLog("Delta Patch", string.Format("Fail Delta mode. Apply After Delete Error  {0}", fromFile));
                     }
+                    fl.Attributes = fa;
                     return UpdateServerResult.Error_Cannot_Apply_Delta_After_Delete;
                 }
 
                 File.Move(tempDest, fromFile);
             }
-            else
+            else if (Patch(fromFile, destFile, deltaFile, 0u) == false)
             {
-                // Here the patch result is ignored, so this branch always reports success.
-                Patch(fromFile, destFile, deltaFile, 0u);
+                UpdateLog.WriteLog("Delta Patch", string.Format("Fail Delta mode. Apply Error  {0}", fromFile));
+                fl.Attributes = fa;
+                return UpdateServerResult.Error_Cannot_Apply_Delta;
             }
 
             fl = new FileInfo(fromFile);

@@ -263,6 +263,7 @@ namespace VelroRio.Core
 			else
 			{
 				AddRegistry( sunkey );
+				sunkey.Close();
 			}
 		}
 
@@ -273,7 +274,8 @@ namespace VelroRio.Core
 				return;
 			}
 
-			Object obj = regkey.GetValue( name );
+			// Unexpanded, so that an expandable string is restored as it was written.
+			Object obj = regkey.GetValue( name, null, RegistryValueOptions.DoNotExpandEnvironmentNames );
 			if ( obj != null )
 			{
 				StreamWriter recordFileStream = new StreamWriter(m_path, true, System.Text.Encoding.Default);
@@ -282,9 +284,14 @@ namespace VelroRio.Core
 					recordFileStream.WriteLine(BEGIN_REG);
 					recordFileStream.WriteLine(regkey.ToString());
 					recordFileStream.WriteLine(name);
-					// Values are written with ToString, so multi-line or binary data does not
-					// round-trip through this line-based format.
-					recordFileStream.WriteLine(obj);
+					// The data stays on its one line in Base64: the bytes of binary data, else the
+					// text in UTF-8, the strings of a multi-string joined with NUL.
+					byte[] data = obj as byte[];
+					if ( data == null )
+					{
+						data = Encoding.UTF8.GetBytes( obj is string[] ? string.Join( "\0", (string[])obj ) : obj.ToString() );
+					}
+					recordFileStream.WriteLine(Convert.ToBase64String( data ));
 					recordFileStream.WriteLine(regkey.GetValueKind(name));
 					recordFileStream.WriteLine(END_REG);
 					recordFileStream.Close();
@@ -312,23 +319,29 @@ namespace VelroRio.Core
                 return;
             }
             StreamReader rollbackStream = new StreamReader(m_path, System.Text.Encoding.Default);
-			rollbackStream.BaseStream.Seek( 0, SeekOrigin.Begin );
-
-			// Entries are replayed in the order they were recorded.
-			while ( rollbackStream.Peek() > -1 )
+			try
 			{
-                string line = rollbackStream.ReadLine();
+				rollbackStream.BaseStream.Seek( 0, SeekOrigin.Begin );
 
-				if (line == BEGIN_REG)
+				// Entries are replayed in the order they were recorded.
+				while ( rollbackStream.Peek() > -1 )
 				{
-					ApplyRolbackRegistry(rollbackStream);
-				}
-				else
-				{
-					ApplyRollback(line);
+					string line = rollbackStream.ReadLine();
+
+					if (line == BEGIN_REG)
+					{
+						ApplyRolbackRegistry(rollbackStream);
+					}
+					else
+					{
+						ApplyRollback(line);
+					}
 				}
 			}
-			rollbackStream.Close();
+			finally
+			{
+				rollbackStream.Close();
+			}
 		}
 
 		private void ApplyRollback(string readLine)
@@ -437,9 +450,15 @@ namespace VelroRio.Core
 					break;
 				case 3:
 					// value value name 만 레지스트리가 생서된다.
-					regkey.SetValue( valueName, data, StringToRegistryValueKind(kind) );
+					// The data as AddRegistryValue wrote it: Base64 of the bytes, or of the text.
+					RegistryValueKind valueKind = StringToRegistryValueKind(kind);
+					byte[] bytes = Convert.FromBase64String( data );
+					string text = Encoding.UTF8.GetString( bytes );
+					object value = valueKind == RegistryValueKind.Binary ? (object)bytes : valueKind == RegistryValueKind.MultiString ? (object)text.Split( '\0' ) : text;
+					regkey.SetValue( valueName, value, valueKind );
 					break;
 			}
+			regkey.Close();
 		}
 
 		private RegistryKey StringKeyToRegistryKey( string key )
@@ -503,6 +522,7 @@ namespace VelroRio.Core
 			if ( key != null )
 			{
 				key.DeleteSubKeyTree( sSubKey );
+				key.Close();
 			}
 		}
 

@@ -67,7 +67,7 @@ namespace VelroRio.Protocol
 			if ( false == TCPService.OpenServer( updateServer, PORT ) )
 				return UpdateServerResult.Error_Unknown_Update_Server;
 
-			UpdateServerResult result = TCPService.ReportPatchStatus( uniqueID, curPath, true, 10 );
+			UpdateServerResult result = TCPService.ReportPatchStatus( uniqueID, curPath, status, 10 );
 
 			TCPService.Close();
 			return result;
@@ -80,7 +80,7 @@ namespace VelroRio.Protocol
 			if ( false == TCPService.OpenServer( updateServer, PORT ) )
 				return UpdateServerResult.Error_Unknown_Update_Server;
 
-			UpdateServerResult result = TCPService.ReportDownloadStatus( uniqueID, curPath, newPath,  true, 10 );
+			UpdateServerResult result = TCPService.ReportDownloadStatus( uniqueID, curPath, newPath,  status, 10 );
 			TCPService.Close();
 
 			return result;
@@ -92,7 +92,7 @@ namespace VelroRio.Protocol
 			if ( false == TCPService.OpenServer( updateServer, PORT ) )
 				return UpdateServerResult.Error_Unknown_Update_Server;
 
-			UpdateServerResult result = TCPService.ReportUpdateStatus( uniqueID, curPath, newPath, true, 10 );
+			UpdateServerResult result = TCPService.ReportUpdateStatus( uniqueID, curPath, newPath, status, 10 );
 			TCPService.Close();
 
 			return result;

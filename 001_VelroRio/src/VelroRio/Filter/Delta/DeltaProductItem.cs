@@ -396,6 +396,7 @@ namespace VelroRio.Filter.Delta
                             }
                         }
 					}
+					key.Close();
                 }
 
             }
@@ -450,12 +451,14 @@ namespace VelroRio.Filter.Delta
                         m_installed = false;
                         // Returns early, so m_installedPath stays empty and the constructor tries
                         // its package-key fallback later.
+                        key.Close();
                         return;
                     }
                 }
                 else
                 {
                     m_installed = false;
+                    key.Close();
                     return;
                 }
 
@@ -554,6 +557,7 @@ namespace VelroRio.Filter.Delta
                 {
                     // 현재 어댑터가 Z버전!
                     objNorthAmerica = NorthAmerica.GetValue("NorthAmerica");
+                    NorthAmerica.Close();
                 }
 
                 if (objNorthAmerica != null)
@@ -572,6 +576,7 @@ namespace VelroRio.Filter.Delta
                             // The cast throws if LCID is stored as anything other than a DWORD.
                             iLCID = (int)objLCID;
                         }
+                        LangKey.Close();
 
                         switch (iLCID)
                         {
