@@ -255,9 +255,8 @@ namespace VelroRio.Updater
                 WaitHandle.WaitAny(this.m_aniCompleteEvent);
             }
 
-            // EndAnimation makes the next Window_Closing move to ReadyToEnd and cancel once more,
-            // so the window takes two more close requests after the animation before it really
-            // closes.
+            // After the animation the Close below closes the window, unless the close still waits
+            // for the engine's Abort notice (WaitSign), which then closes it.
             this.m_closeAnimationState = _CloseAnimationState.EndAnimation;
             // Close must be called on the UI thread, so it is marshalled back through the
             // dispatcher.
@@ -333,7 +332,6 @@ namespace VelroRio.Updater
 
                 case _CloseAnimationState.EndAnimation:
                     this.m_closeAnimationState = _CloseAnimationState.ReadyToEnd;
-                    e.Cancel = true;
                     break;
 
             }
@@ -700,8 +698,9 @@ namespace VelroRio.Updater
                 }
             }
 
-            // A Completed handler is added on every open without being removed, so the one shared
-            // storyboard runs each handler added so far when it completes.
+            // The storyboard is shared by every open, so its handler is taken off before it is added
+            // again; the phase then begins once.
+            action.Completed -= new EventHandler(openSlideStory_Completed);
             action.Completed += new EventHandler(openSlideStory_Completed);
 
             // Animation 시작
@@ -751,6 +750,7 @@ namespace VelroRio.Updater
             var action = FindResource("CloseSlideStory") as System.Windows.Media.Animation.Storyboard;
             if (action != null)
             {
+                action.Completed -= new EventHandler(closeSlideStory_Completed);
                 action.Completed += new EventHandler(closeSlideStory_Completed);
 
                 // Animation 시작
