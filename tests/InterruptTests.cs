@@ -144,6 +144,7 @@ namespace VelroRio.Tests
 
             rollback.DoRollback();
 
+            // Mono's store gives up the test's handle once the rollback closes its own on the same key.
             key = Registry.LocalMachine.OpenSubKey(DemoKey + @"\Kinds");
 
             Assert.Equal(new[] { "a", "b" }, key.GetValue("Multi"));
