@@ -31,7 +31,7 @@ namespace VelroRioExample
             foreach (UpdateItem package in engine.GetUpdateList())
             {
                 Console.WriteLine("package {0} ({1}) {2} -> {3}", package.GetProduct(), package.GetName(), package.GetInstallVersion(), package.GetUpdateVersion());
-                foreach (IPrdocutItemBase product in package.GetProductList())
+                foreach (IProductItemBase product in package.GetProductList())
                 {
                     Console.WriteLine("  product {0}: {1} -> {2}, deltas {3}..{4}", product.GetName(), product.GetOldVersion(), product.GetNewVersion(), product.GetBeginDeltaIndex(), product.GetEndDeltaIndex());
                 }

@@ -73,7 +73,7 @@ namespace VelroRio.Tests
             UpdateMain engine = NewEngine();
             engine.Research();
             UpdateItem package = (UpdateItem)engine.GetUpdateList()[0];
-            package.GetFilter().ExceptItem(package.GetProductList().Cast<IPrdocutItemBase>().Single(p => p.GetProductName() == "Calc"), true);
+            package.GetFilter().ExceptItem(package.GetProductList().Cast<IProductItemBase>().Single(p => p.GetProductName() == "Calc"), true);
             OnEvent = e => { if (UpdateControlEventArgs.States.Progress == e.State) engine.Abort(); };
             Assert.Equal(UpdateServerResult.Error_UserAbort, engine.RunUpdate());
             NewProcess();

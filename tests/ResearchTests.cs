@@ -10,9 +10,9 @@ namespace VelroRio.Tests
 {
     public class ResearchTests : EngineTest
     {
-        private static IPrdocutItemBase Product(UpdateItem package, string name)
+        private static IProductItemBase Product(UpdateItem package, string name)
         {
-            return package.GetProductList().Cast<IPrdocutItemBase>().SingleOrDefault(p => p.GetProductName() == name);
+            return package.GetProductList().Cast<IProductItemBase>().SingleOrDefault(p => p.GetProductName() == name);
         }
 
         [Fact]
@@ -29,11 +29,11 @@ namespace VelroRio.Tests
             Assert.Equal("Talretec Office", package.GetName());
             Assert.Equal("9.0", package.GetInstallVersion());
             Assert.Equal("9.0.1", package.GetUpdateVersion());
-            IPrdocutItemBase writer = Product(package, "Writer");
+            IProductItemBase writer = Product(package, "Writer");
             Assert.Equal("9.0.1.2", writer.GetNewVersion());
             Assert.True(writer.IsPossibleMain());
             Assert.Equal(new[] { 0, 2 }, new[] { writer.GetBeginDeltaIndex(), writer.GetEndDeltaIndex() });
-            IPrdocutItemBase calc = Product(package, "Calc");
+            IProductItemBase calc = Product(package, "Calc");
             Assert.False(calc.IsPossibleMain());
             Assert.Equal(new[] { 1, 2 }, new[] { calc.GetBeginDeltaIndex(), calc.GetEndDeltaIndex() });
             Assert.Equal("http://localhost/notice", engine.GetInformation().GetFrontNotice());
@@ -50,7 +50,7 @@ namespace VelroRio.Tests
             Assert.Equal(UpdateServerResult.OK, engine.Research());
 
             UpdateItem package = (UpdateItem)engine.GetUpdateList()[0];
-            IPrdocutItemBase writer = Product(package, "Writer");
+            IProductItemBase writer = Product(package, "Writer");
             Assert.False(writer.IsPossibleMain());
             Assert.Equal(new[] { 1, 2 }, new[] { writer.GetBeginDeltaIndex(), writer.GetEndDeltaIndex() });
         }

@@ -484,7 +484,7 @@ namespace VelroRio.Updater
                     break;
 
                 case PageEventArgs.States.SelfUpdate:
-                    DialogBoxResult result = VelroRio.Updater.TalretecMsgBox.Show(Updater.Properties.Resources.String2, DialogBoxType.DlgYesNo);
+                    DialogBoxResult result = VelroRio.Updater.TalretecMsgBox.Show(Updater.Properties.Resources.Str_Question_SelfUpdate, DialogBoxType.DlgYesNo);
                     if (DialogBoxResult.ButtonNo == result)
                     {
                         SetEndPage(e);
@@ -729,11 +729,11 @@ namespace VelroRio.Updater
         public void Function_CloseSlide(int temparg)
         {
             EvreRio.UpdateLog.WriteLog(true, string.Format("Function_CloseSlide(): m_currentPhaseData: {0}", m_currentPhaseData.ToString()));
-            // End runs before the slide-out and Finialize after it is started; the slide itself
+            // End runs before the slide-out and FinalizePhase after it is started; the slide itself
             // completes later through closeSlideStory_Completed.
             m_currentPhaseData.End();
             ClosePhaseUISlide();
-            m_currentPhaseData.Finialize();
+            m_currentPhaseData.FinalizePhase();
         }
 
         private void ClosePhaseUISlide()

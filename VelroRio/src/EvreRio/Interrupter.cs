@@ -9,12 +9,12 @@ namespace EvreRio
         private static readonly int m_indexHold = 0;
         private static Interrupter m_this = new Interrupter();
         
-        private  ManualResetEvent[] m_interrutpEvent = new ManualResetEvent[1]; // must hold indexHold is exist. and not must align
+        private  ManualResetEvent[] m_interruptEvent = new ManualResetEvent[1]; // must hold indexHold is exist. and not must align
         
 		private Interrupter()
 		{
-			m_interrutpEvent[m_indexHold ] = new ManualResetEvent(true);
-            m_interrutpEvent[m_indexHold].Set();
+			m_interruptEvent[m_indexHold ] = new ManualResetEvent(true);
+            m_interruptEvent[m_indexHold].Set();
 		}
 
         /// <summary>
@@ -24,7 +24,7 @@ namespace EvreRio
         {
             if (false == IsAbort())
             {
-                m_this.m_interrutpEvent[m_indexHold].Reset();
+                m_this.m_interruptEvent[m_indexHold].Reset();
             }
         }
 
@@ -36,7 +36,7 @@ namespace EvreRio
         {
             if (false == IsAbort())
             {
-                m_this.m_interrutpEvent[m_indexHold].Set();
+                m_this.m_interruptEvent[m_indexHold].Set();
             }
         }
 
@@ -48,7 +48,7 @@ namespace EvreRio
         {
             if (false == IsAbort())
             {
-                WaitHandle.WaitAny(m_this.m_interrutpEvent);
+                WaitHandle.WaitAny(m_this.m_interruptEvent);
             }
         }
 
@@ -73,7 +73,7 @@ namespace EvreRio
 		/// <summary>
 		/// hier needn't return value
 		/// </summary>
-		public static bool IsRunConditoinOK()
+		public static bool IsRunConditionOK()
 		{
 			WaitInterrupter();
 			if (IsAbort())
@@ -86,7 +86,7 @@ namespace EvreRio
 
         public static bool IsAbortedRun_WithEvent()
         {
-            if (false == IsRunConditoinOK())
+            if (false == IsRunConditionOK())
             {
                 UpdateLog.WriteLog("[Abort]", "Abort");
                 return true;

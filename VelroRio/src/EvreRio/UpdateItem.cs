@@ -146,7 +146,7 @@ namespace EvreRio
             return m_key;
         }
 
-        public void SetUpdaetInfoUri(Uri uri)
+        public void SetUpdateInfoUri(Uri uri)
         {
             m_updateInfoUri = uri;
         }

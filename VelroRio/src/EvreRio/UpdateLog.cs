@@ -100,7 +100,7 @@ namespace EvreRio
             return LogAction.None != action && LogAction.Off != action;
         }
 
-        public static void SetUpateProductList(string package, string product)
+        public static void SetUpdateProductList(string package, string product)
         {
             lock (m_lock)
             {
@@ -133,7 +133,7 @@ namespace EvreRio
             }
         }
 
-        public static bool IsUpateProductList(string package)
+        public static bool IsUpdateProductList(string package)
         {
             lock (m_lock)
             {
@@ -141,7 +141,7 @@ namespace EvreRio
             }
         }
 
-        public static bool IsUpateProductList(string package, string product)
+        public static bool IsUpdateProductList(string package, string product)
         {
             lock (m_lock)
             {

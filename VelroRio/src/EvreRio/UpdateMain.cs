@@ -502,12 +502,12 @@ namespace EvreRio
                     // file sub directories
                     foreach (object productRaw in filter.GetProductList())
                     {
-                        IPrdocutItemBase productItem = productRaw as IPrdocutItemBase;
+                        IProductItemBase productItem = productRaw as IProductItemBase;
                         if (!productItem.IsRemoveMark())
                         {
                             if (productItem.IsInstalled())
                             {
-                                if (false == productItem.IsNewReleae())
+                                if (false == productItem.IsNewRelease())
                                 {
                                     path = productItem.GetInstalledPath();
                                     if (null != path)
@@ -890,7 +890,7 @@ namespace EvreRio
 
         private bool IsAbortedRun()
         {
-            if (false == Interrupter.IsRunConditoinOK())
+            if (false == Interrupter.IsRunConditionOK())
             {
                 SetRunStateEnd();
                 UpdateLog.WriteLog("[Abort]", "Abort");

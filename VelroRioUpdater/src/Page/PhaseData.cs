@@ -61,7 +61,7 @@ namespace VelroRio.Updater.Page
         {
         }
  
-        public virtual void Finialize()
+        public virtual void FinalizePhase()
         {
         }
 
@@ -141,11 +141,11 @@ namespace VelroRio.Updater.Page
             }
         }
 
-        protected void SetMessage(PhaseData sender, string messgae)
+        protected void SetMessage(PhaseData sender, string message)
         {
             if (Message != null)
             {
-                Message(this, messgae);
+                Message(this, message);
             }
         }
 

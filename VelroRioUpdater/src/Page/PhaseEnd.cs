@@ -18,7 +18,7 @@ namespace VelroRio.Updater.Page
         /// </summary>
         private PageEventArgs.States m_state = PageEventArgs.States.Error;
         private bool m_enable = true;
-        private PhaseEndPage m_comleteNoteUi;
+        private PhaseEndPage m_completeNoteUi;
 
         public bool Enable
         {
@@ -59,7 +59,7 @@ namespace VelroRio.Updater.Page
         {
             // The page exists only for Complete or NoUpdate, so other states show just the message
             // text.
-            if (m_comleteNoteUi != null)
+            if (m_completeNoteUi != null)
             {
                 if (m_state == PageEventArgs.States.Complete)
                 {
@@ -94,23 +94,23 @@ namespace VelroRio.Updater.Page
                     break;
             }
 
-	        if (m_comleteNoteUi != null)
+	        if (m_completeNoteUi != null)
 	        {
-                m_comleteNoteUi.SelectItem();
+                m_completeNoteUi.SelectItem();
 	        }
         }
 
         public override void End()
 	    {
-            if (m_comleteNoteUi != null)
+            if (m_completeNoteUi != null)
             {
-                m_comleteNoteUi.WebBrowserHide();
+                m_completeNoteUi.WebBrowserHide();
             }
         }
 
         public override UIElement GetUiElement()
         {
-            return m_comleteNoteUi;
+            return m_completeNoteUi;
         }
 
         private void SetUpdateEndProductItem()
@@ -123,7 +123,7 @@ namespace VelroRio.Updater.Page
             // exact type is UpdateItem; a subclass or another type gets an empty category.
             foreach (object item in updateList)
             {
-                _endCategoryItem = m_comleteNoteUi.AddCategoryItem(item);
+                _endCategoryItem = m_completeNoteUi.AddCategoryItem(item);
 
                 if (_endCategoryItem != null && item.GetType() == typeof(UpdateItem))
                 {
@@ -132,7 +132,7 @@ namespace VelroRio.Updater.Page
                     ArrayList updateProductList = updateItem.GetProductList();
                     foreach (object subitem in updateProductList)
                     {
-                        m_comleteNoteUi.AddUpdateItem(_endCategoryItem, subitem);
+                        m_completeNoteUi.AddUpdateItem(_endCategoryItem, subitem);
                     }
                 }
             }
@@ -151,7 +151,7 @@ namespace VelroRio.Updater.Page
 
             foreach (object item in productList)
             {
-                EndCategoryItem endNoUpdate = m_comleteNoteUi.AddCategoryItem(item);
+                EndCategoryItem endNoUpdate = m_completeNoteUi.AddCategoryItem(item);
                 // Direct cast, so any entry that is not an InstallItem throws here.
                 InstallItem _InstallItem = (InstallItem)item;
 
@@ -159,7 +159,7 @@ namespace VelroRio.Updater.Page
 
                 foreach (object subitem in _InstallProductList)
                 {
-                    m_comleteNoteUi.AddUpdateItem(endNoUpdate, subitem);
+                    m_completeNoteUi.AddUpdateItem(endNoUpdate, subitem);
                 }
             }
         }
@@ -171,7 +171,7 @@ namespace VelroRio.Updater.Page
                 case PageEventArgs.States.Complete:
                     m_messageHead = Resources.Str_PageMessage_Complete;
                     m_messageBody = "";
-				    m_comleteNoteUi = new PhaseEndPage();
+				    m_completeNoteUi = new PhaseEndPage();
                     break;
 
                 case PageEventArgs.States.Error:
@@ -202,7 +202,7 @@ namespace VelroRio.Updater.Page
                 case PageEventArgs.States.NoUpdate:
                     m_messageHead = Resources.Str_PageMessage_NoUpdate;
                     m_messageBody = "";
-                    m_comleteNoteUi = new PhaseEndPage();
+                    m_completeNoteUi = new PhaseEndPage();
                     break;
 
                 case PageEventArgs.States.Delay:

@@ -44,7 +44,7 @@ namespace VelroRio.Updater.Page
         }
 
         /// <summary>
-        /// A product row under category: an IPrdocutItemBase (name, old and new version) or an
+        /// A product row under category: an IProductItemBase (name, old and new version) or an
         /// InstallItem.InstallProduct (name and version). Hidden products and products the user
         /// left out get no row.
         /// </summary>
@@ -56,7 +56,7 @@ namespace VelroRio.Updater.Page
             }
 
             TreeViewItem row = null;
-            IPrdocutItemBase product = subitem as IPrdocutItemBase;
+            IProductItemBase product = subitem as IProductItemBase;
             InstallItem.InstallProduct installed = subitem as InstallItem.InstallProduct;
 
             if (product != null && product.IsShowItem() && !product.IsRemoveMark())

@@ -52,7 +52,7 @@ namespace VelroRio.Updater.Page
 
                 foreach (object productRaw in updateItem.GetProductList())
                 {
-                    IPrdocutItemBase product = productRaw as IPrdocutItemBase;
+                    IProductItemBase product = productRaw as IProductItemBase;
                     if (product == null || !product.IsShowItem())
                     {
                         continue;
@@ -133,7 +133,7 @@ namespace VelroRio.Updater.Page
                         }
                     }
 
-                    foreach (IPrdocutItemBase product in updateItem.GetProductList())
+                    foreach (IProductItemBase product in updateItem.GetProductList())
                     {
                         allRemoved &= product.IsRemoveMark();
                     }

@@ -418,9 +418,9 @@ namespace VelroRio.Updater.Properties {
         /// <summary>
         ///   Looks up a localized string similar to A new version of the updater is available. Install it now?.
         /// </summary>
-        internal static string String2 {
+        internal static string Str_Question_SelfUpdate {
             get {
-                return ResourceManager.GetString("String2", resourceCulture);
+                return ResourceManager.GetString("Str_Question_SelfUpdate", resourceCulture);
             }
         }
     }

@@ -221,7 +221,7 @@ namespace EvreRio.Core
                     Uri.TryCreate(path, UriKind.Absolute, out updateInfoUri);
                     if (updateInfoUri != null)
                     {
-                        old_item.SetUpdaetInfoUri(updateInfoUri);
+                        old_item.SetUpdateInfoUri(updateInfoUri);
                     }
                     string updateXmlPathTmp = string.Empty;
                     old_item.SetCDN(m_protocol);
@@ -278,7 +278,7 @@ namespace EvreRio.Core
                 String infoUri = XmlManager.getAttribute("Main/UpdateInfoPath/" + product, "URL", updateXmlPath);
                 Uri.TryCreate(infoUri, UriKind.Absolute, out updateInfoUri);
                 // Unlike the other paths, a null URI is passed on here when parsing fails.
-                new_package.SetUpdaetInfoUri(updateInfoUri);
+                new_package.SetUpdateInfoUri(updateInfoUri);
                 packageList.Add(new_package);
 
 
@@ -333,7 +333,7 @@ namespace EvreRio.Core
                             Uri.TryCreate(infoUri, UriKind.Absolute, out updateInfoUri);
                             if (updateInfoUri != (Uri)null)
                             {
-                                package.SetUpdaetInfoUri(updateInfoUri);
+                                package.SetUpdateInfoUri(updateInfoUri);
                             }
                             packageList.Add(package);
                             foreach (Object item in PackageList)

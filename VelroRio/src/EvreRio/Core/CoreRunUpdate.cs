@@ -94,7 +94,7 @@ namespace EvreRio.Core
 					return UpdateServerResult.Error_UserAbort;
 				}
 
-				result = _RunUpdateDownload( updateItem );
+				result = RunUpdateDownload( updateItem );
 				if ( UpdateServerResult.OK != result )
 				{
 					protocol.ReportDownloadStatus( szUniqueID + ";" + szIP, updateItem.GetInstallVersion(), updateItem.GetUpdateVersion(), false, 10 );
@@ -151,7 +151,7 @@ namespace EvreRio.Core
 
 			foreach(UpdateItem updateItem in m_packageList)
 			{
-				RunUpdateFinialize( updateItem );
+				RunUpdateFinalize( updateItem );
 			}
 
 			//FontChange
@@ -194,10 +194,10 @@ namespace EvreRio.Core
 					continue;
 				foreach( Object os in qFilter.GetProductList() )
 				{
-					IPrdocutItemBase item = os as IPrdocutItemBase;
+					IProductItemBase item = os as IProductItemBase;
 					if ( false == item.IsRemoveMark() )
 					{
-						UpdateLog.SetUpateProductList( updateItem.GetProduct(), item.GetProductName() );
+						UpdateLog.SetUpdateProductList( updateItem.GetProduct(), item.GetProductName() );
 					}
 				}
 			}
@@ -222,7 +222,7 @@ namespace EvreRio.Core
 					if ( null == qFilter )
 						continue;
 
-					if ( false == UpdateLog.IsUpateProductList( updateItem.GetProduct() ) )
+					if ( false == UpdateLog.IsUpdateProductList( updateItem.GetProduct() ) )
 					{
 						m_packageList.Remove( updateItem );
 						br = false;
@@ -236,9 +236,9 @@ namespace EvreRio.Core
 						ArrayList productList = qFilter.GetProductList();
 						foreach( Object os in  productList )
 						{
-							IPrdocutItemBase item = os as IPrdocutItemBase;
+							IProductItemBase item = os as IProductItemBase;
 
-							if ( false == UpdateLog.IsUpateProductList( updateItem.GetProduct(), item.GetProductName() ) )
+							if ( false == UpdateLog.IsUpdateProductList( updateItem.GetProduct(), item.GetProductName() ) )
 							{
 								productList.Remove( os );
 								brnew = false;
@@ -267,7 +267,7 @@ namespace EvreRio.Core
 						// A package without a filter counts nothing; the download step returns its error.
 						if ( null == updateItem.GetFilter() )
 							break;
-						foreach( IPrdocutItemBase item in updateItem.GetFilter().GetProductList() )
+						foreach( IProductItemBase item in updateItem.GetFilter().GetProductList() )
 						{
 							if ( false == item.IsRemoveMark() )
 								nMax += item.GetDownloadCount();
@@ -286,7 +286,7 @@ namespace EvreRio.Core
 						{
 							if ( updateItem.GetProduct() != dPhase.GetPackage() )
 								continue;
-							nMax += dPhase.GetFinializeCount();
+							nMax += dPhase.GetFinalizeCount();
 						}
 						break;
 				}
@@ -299,7 +299,7 @@ namespace EvreRio.Core
 		/// The CDN and key are set on the shared protocol before downloading, because each package
 		/// can use its own CDN and key.
 		/// </summary>
-		private UpdateServerResult _RunUpdateDownload( UpdateItem item )
+		private UpdateServerResult RunUpdateDownload( UpdateItem item )
 		{
 			m_protocol.SetCDN( item.GetCDN() );
 			m_protocol.SetKey( item.GetKey() );
@@ -349,7 +349,7 @@ namespace EvreRio.Core
 			// download
 			string mainRoot = _IniPackage.Section.Main.ToString();
 			string localPath = VelroRio.Util.Path.AddBackslash( productList.DownloadRoot ) + productList.ReleaseProject;
-			foreach(IPrdocutItemBase item in productList)
+			foreach(IProductItemBase item in productList)
 			{
 				if ( false == item.IsRemoveMark() && true == item.IsPossibleMain() )
 				{
@@ -379,7 +379,7 @@ namespace EvreRio.Core
 			// example, begin 2 and end 4 fetches Delta3 and Delta4.
 			for( int i = 1 ; i <= maxDelta ; i++ )
 			{
-				foreach(IPrdocutItemBase item in productList)
+				foreach(IProductItemBase item in productList)
 				{
 					// delta option
 					string deltaRoot = String.Empty;
@@ -434,7 +434,7 @@ namespace EvreRio.Core
 			return UpdateServerResult.OK;		
 		}
 
-		private void RunUpdateFinialize( UpdateItem item )
+		private void RunUpdateFinalize( UpdateItem item )
 		{
 			ProductListBase productList = item.GetFilter().GetProductList();
 
@@ -445,7 +445,7 @@ namespace EvreRio.Core
 				if ( item.GetProduct() != dPhase.GetPackage() )
 					continue;
 
-				dPhase.Finialize();
+				dPhase.FinalizePhase();
 			}
 
 			// The project and delta are written under the package's registry key so that later

@@ -38,7 +38,7 @@ namespace EvreRio.Core
 		/// progress once per listed entry (the item's download count counts every entry), and writes
 		/// the list file. Returns OK, the download's error, or Error_UserAbort.
 		/// </summary>
-		public UpdateServerResult Download( ProtocolBase protocol, string section, string project, int endDelta, IPrdocutItemBase item, string localPath )
+		public UpdateServerResult Download( ProtocolBase protocol, string section, string project, int endDelta, IProductItemBase item, string localPath )
 		{
 			m_section = section;
 			m_product = item.GetProductName();
@@ -81,7 +81,7 @@ namespace EvreRio.Core
 			StringBuilder list = new StringBuilder();
 			foreach ( XmlNode node in downloadList )
 			{
-				if ( false == Interrupter.IsRunConditoinOK() )
+				if ( false == Interrupter.IsRunConditionOK() )
 				{
 					UpdateLog.WriteLog( "[Abort]", "Download Phase" );
 					return UpdateServerResult.Error_UserAbort;
@@ -142,9 +142,9 @@ namespace EvreRio.Core
 		}
 
 		/// <summary>
-		/// Finialize raises progress once, for the removal of the phase's downloads.
+		/// FinalizePhase raises progress once, for the removal of the phase's downloads.
 		/// </summary>
-		public int GetFinializeCount()
+		public int GetFinalizeCount()
 		{
 			return 1;
 		}
@@ -188,7 +188,7 @@ namespace EvreRio.Core
 		/// Removes the phase's downloads (config, list file, files folder, and the section folder
 		/// once it is empty). Runs once; a failure is only logged.
 		/// </summary>
-		public void Finialize()
+		public void FinalizePhase()
 		{
 			if ( true == m_finalized )
 				return;
@@ -212,7 +212,7 @@ namespace EvreRio.Core
 				UpdateLog.WriteLog( String.Format( "(Error) Finialize Phase {0}\\{1}", m_section, m_product ), ex.Message );
 			}
 
-			for ( int i = 0; i < GetFinializeCount(); i++ )
+			for ( int i = 0; i < GetFinalizeCount(); i++ )
 			{
 				EventManager.RaiseNotifyProgress();
 			}

@@ -12,12 +12,12 @@ namespace EvreRio.Prepare
 	internal class CheckDiskSpace
 	{
 		/// <summary>
-		/// Adds a product item (IPrdocutItemBase) unless it is marked as removed; a product with no
+		/// Adds a product item (IProductItemBase) unless it is marked as removed; a product with no
 		/// install path counts against the temp folder's drive, where the downloads land.
 		/// </summary>
 		public void AddTarget( object product )
 		{
-			IPrdocutItemBase item = product as IPrdocutItemBase;
+			IProductItemBase item = product as IProductItemBase;
 			if ( true == item.IsRemoveMark() )
 				return;
 

@@ -232,10 +232,10 @@ namespace VelroRio.Core
 				AddRegistryValue(regkey, name);
 			}
 
-			string[] sunkeys = regkey.GetSubKeyNames();
-			foreach (string sunkey in sunkeys)
+			string[] subkeys = regkey.GetSubKeyNames();
+			foreach (string subkey in subkeys)
 			{
-				AddRegistrySubKey(regkey, sunkey);
+				AddRegistrySubKey(regkey, subkey);
 			}
 		}
 
@@ -246,8 +246,8 @@ namespace VelroRio.Core
 				return;
 			}
 
-			RegistryKey sunkey = regkey.OpenSubKey(subkey);
-			if (sunkey == null)
+			RegistryKey subRegkey = regkey.OpenSubKey(subkey);
+			if (subRegkey == null)
 			{		
 				StreamWriter recordFileStream = new StreamWriter(m_path, true, System.Text.Encoding.Default);
 				if (recordFileStream != null)
@@ -262,8 +262,8 @@ namespace VelroRio.Core
 			}
 			else
 			{
-				AddRegistry( sunkey );
-				sunkey.Close();
+				AddRegistry( subRegkey );
+				subRegkey.Close();
 			}
 		}
 
@@ -330,7 +330,7 @@ namespace VelroRio.Core
 
 					if (line == BEGIN_REG)
 					{
-						ApplyRolbackRegistry(rollbackStream);
+						ApplyRollbackRegistry(rollbackStream);
 					}
 					else
 					{
@@ -346,14 +346,14 @@ namespace VelroRio.Core
 
 		private void ApplyRollback(string readLine)
 		{
-			int rollbackSperator;
+			int rollbackSeparator;
 			string orgPath = null;
 			string copyPath = null;
 
-			rollbackSperator =readLine.IndexOf( "::" );
+			rollbackSeparator =readLine.IndexOf( "::" );
 			// An entry without "::" names something that did not exist before the update, so it is
 			// deleted.
-			if (rollbackSperator < 0) // SeRollbackSeparator 자체가 없으매, 새로 만들어진 폴더이므로, Rollback 처리(=폴더삭제) 대상이 맞음.
+			if (rollbackSeparator < 0) // SeRollbackSeparator 자체가 없으매, 새로 만들어진 폴더이므로, Rollback 처리(=폴더삭제) 대상이 맞음.
 			{
 				if (Directory.Exists(readLine))
 				{
@@ -370,8 +370,8 @@ namespace VelroRio.Core
 			}
 			else
 			{
-                orgPath = readLine.Substring(0, rollbackSperator);
-				copyPath = readLine.Substring( rollbackSperator+"::".Length );
+                orgPath = readLine.Substring(0, rollbackSeparator);
+				copyPath = readLine.Substring( rollbackSeparator+"::".Length );
 		
 				// originalFileName 파일에 대한 처리 기록이 있어 originalFileName 이러한 이름으로 backup되어 있으면,
 				// copybackFileName 이름으로 originalFileName 에 대한 업데이트 처리가 된 것이므로, 이제 처리가 되었으므로,
@@ -390,7 +390,7 @@ namespace VelroRio.Core
 			}
 		}
 
-		private void ApplyRolbackRegistry(StreamReader rollbackStream)
+		private void ApplyRollbackRegistry(StreamReader rollbackStream)
         {
 			int i=0;
             string readLine;

@@ -26,7 +26,7 @@ namespace VelroRio.Filter
         public int GetPossibleEndDelta()
         {
             int endDelta = 0;
-            foreach (IPrdocutItemBase item in this)
+            foreach (IProductItemBase item in this)
             {
                 if (endDelta < item.GetEndDeltaIndex())
                 {
@@ -41,7 +41,7 @@ namespace VelroRio.Filter
         /// </summary>
         public void WriteUpdateVersion()
         {
-            foreach (IPrdocutItemBase item in this)
+            foreach (IProductItemBase item in this)
             {
                 if (item.IsRemoveMark())
                 {

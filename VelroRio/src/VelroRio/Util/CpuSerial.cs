@@ -117,7 +117,7 @@ namespace VelroRio.Util
         /// Fills the given buffer with the CPU ID.
         /// If the class has already been disposed, throws an ObjectDisposedException 
         /// </summary>
-        internal void GetCpudId(byte[] cpudIdBytes)
+        internal void GetCpuId(byte[] cpuIdBytes)
         {
             if (this._cpuIdDelg == null)
             {
@@ -127,8 +127,8 @@ namespace VelroRio.Util
             try
             {
                 // Pinning keeps the array still while native code writes through its address.
-                pinnedArray = System.Runtime.InteropServices.GCHandle.Alloc(cpudIdBytes, System.Runtime.InteropServices.GCHandleType.Pinned);
-                this._cpuIdDelg.Invoke(cpudIdBytes);
+                pinnedArray = System.Runtime.InteropServices.GCHandle.Alloc(cpuIdBytes, System.Runtime.InteropServices.GCHandleType.Pinned);
+                this._cpuIdDelg.Invoke(cpuIdBytes);
             }
             finally
             {

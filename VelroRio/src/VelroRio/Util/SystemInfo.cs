@@ -19,7 +19,7 @@ namespace VelroRio.Util
                 using (CpuSerial cpu = new CpuSerial())
                 {
                     byte[] id = new byte[4];
-                    cpu.GetCpudId(id);
+                    cpu.GetCpuId(id);
                     return BitConverter.ToUInt32(id, 0).ToString("X8");
                 }
             }

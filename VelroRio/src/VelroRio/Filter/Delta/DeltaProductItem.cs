@@ -14,7 +14,7 @@ namespace VelroRio.Filter.Delta
 	/// <summary>
 	/// 프로덕트 다운로드 정보
 	/// </summary>
-	class DeltaProductItem : IPrdocutItemBase
+	class DeltaProductItem : IProductItemBase
     {
 		/// <summary>
 		/// Settings are read in a fixed order: SetRegistryInfo must run first because SetUpdateType
@@ -198,7 +198,7 @@ namespace VelroRio.Filter.Delta
 		/// 이번 업데이트로 새로 추가된 프로덕트인지 여부를 가져온다.
 		/// </summary>
 		/// <returns></returns>
-		public virtual bool IsNewReleae()
+		public virtual bool IsNewRelease()
 		{
 			return this.m_newRelease;
 		}

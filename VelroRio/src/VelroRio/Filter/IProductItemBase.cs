@@ -5,7 +5,7 @@ namespace VelroRio.Filter
     /// <summary>
     /// A product of a package's product list, as the engine and the window read it.
     /// </summary>
-    public interface IPrdocutItemBase
+    public interface IProductItemBase
     {
         string GetProductName();
         string GetName();
@@ -20,7 +20,7 @@ namespace VelroRio.Filter
         long GetDownloadSize();
         bool IsPossibleMain();
         bool IsInstalled();
-        bool IsNewReleae();
+        bool IsNewRelease();
         bool IsEnableUserSelect();
         bool IsShowItem();
         bool IsRemoveMark();
