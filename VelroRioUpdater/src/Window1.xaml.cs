@@ -205,11 +205,11 @@ namespace VelroRio.Updater
 
         private void MainPage_OnClickEvent(object sender, int buttonVisibleID)
         {
-            if (buttonVisibleID == 512)
+            if (buttonVisibleID == Page.PhaseData.VisibleButton.Close)
             {
                 Close();
             }
-            else if (buttonVisibleID == 4)    // phaseBegin -> phaseCheck로 이동
+            else if (buttonVisibleID == Page.PhaseData.VisibleButton.Retry)    // phaseBegin -> phaseCheck로 이동
             {
                 SetPage(m_phaseCheck); //업데이트 시작
             }
@@ -518,9 +518,7 @@ namespace VelroRio.Updater
 
         private void NextPage(object currentPage)
         {
-            Page.PhaseData current = this.m_currentPhaseData;
-
-            SetPage(GetNextPhase(current));
+            SetPage(GetNextPhase(this.m_currentPhaseData));
         }
 
         /// <summary>

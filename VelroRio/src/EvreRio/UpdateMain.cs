@@ -127,8 +127,7 @@ namespace EvreRio
             CoreCheck check = new CoreCheck();
             m_protocol.SetCDN(cdnPath);
             m_protocol.SetKey(encodingKey);
-            bool bCheck = check.IsOccurUpdate(m_protocol);
-            if (bCheck)
+            if (check.IsOccurUpdate(m_protocol))
             {
                 // Success
                 EventManager.GetInstance().RaiseNotifyEvent(UpdateServerResult.OK, UpdateControlEventArgs.States.Success);
@@ -268,16 +267,14 @@ namespace EvreRio
 
                 ArrayList productList = new ArrayList();
 
-                ArrayList curput = GetInstalledInfo();
-
-                foreach (UpdateItem item in curput)
+                foreach (UpdateItem item in GetInstalledInfo())
                 {
                     if ("9.0" == item.GetUpdateVersion())
                     {
                         InstallItem prod = new InstallItem();
 
                         string updateInfoPath = "Main/UpdateInfoPath/" + item.GetProduct();
-                        string ss = XmlManager.getAttribute(updateInfoPath, "URL", downloadListPath);
+                        string url = XmlManager.getAttribute(updateInfoPath, "URL", downloadListPath);
 
                         RegistryKey exeOption = Registry.LocalMachine.OpenSubKey(@"Software\Talretec\Shared\ExecuteOption90");
                         Object obj = null;
@@ -287,13 +284,13 @@ namespace EvreRio
                             exeOption.Close();
                         }
 
-                        if (null != obj && !ss.Contains("update_en"))
+                        if (null != obj && !url.Contains("update_en"))
                         {
-                            ss = ss.Replace("update", "update_en");
+                            url = url.Replace("update", "update_en");
                         }
 
                         Uri uri;
-                        Uri.TryCreate(ss, UriKind.Absolute, out uri);
+                        Uri.TryCreate(url, UriKind.Absolute, out uri);
                         if (null != uri)
                         {
                             prod.SetUpdateInfoUri(uri);
@@ -319,16 +316,16 @@ namespace EvreRio
                             }
      				        else
      				        {
-                                RegistryKey invocation = Registry.CurrentUser.OpenSubKey(@"Software\TALRETEC\Global Settings\9.0\User Locales");
-                                if (null != invocation)
+                                RegistryKey langKey = Registry.CurrentUser.OpenSubKey(@"Software\TALRETEC\Global Settings\9.0\User Locales");
+                                if (null != langKey)
                                 {
-                                    Object lcidObject = invocation.GetValue("LCID");
+                                    Object lcidObject = langKey.GetValue("LCID");
                                     int lcid = 0;
                                     if (null != lcidObject)
                                     {
                                         lcid = (int)lcidObject;
                                     }
-                                    invocation.Close();
+                                    langKey.Close();
                                     switch (lcid)
                                     {
                                         case 1033://en-US
@@ -358,11 +355,9 @@ namespace EvreRio
                                 prod.SetPackageName(curProdSubKey.GetValue("ProductName").ToString());
                             }
 
-                            string[] sub = curProdSubKey.GetSubKeyNames();
-
-                            foreach (string s in sub)
+                            foreach (string subKeyName in curProdSubKey.GetSubKeyNames())
                             {
-                                RegistryKey subKey = curProdSubKey.OpenSubKey(s);
+                                RegistryKey subKey = curProdSubKey.OpenSubKey(subKeyName);
                                 if (null != subKey)
                                 {
                                     string appPath = subKey.GetValue("FilePath").ToString();
@@ -449,29 +444,27 @@ namespace EvreRio
             // 해당 제품이 실행되는지 체크
             ArrayList curPath = new ArrayList();
             Process[] processList = Process.GetProcesses();
-            string cc;
-            string pp;
+            string modulePath;
+            string fileName;
             foreach (Process pr in processList)
             {
-                cc = string.Empty;
-                pp = string.Empty;
+                modulePath = string.Empty;
+                fileName = string.Empty;
                 try
                 {
-                    int nn = pr.Id;
-                    cc = GetMainModuleFilepath(nn);
-                    pp = cc.Substring(cc.LastIndexOf('\\') + 1);
+                    modulePath = GetMainModuleFilepath(pr.Id);
+                    fileName = modulePath.Substring(modulePath.LastIndexOf('\\') + 1);
                 }
                 catch
                 {
                     continue;
                 }
 
-                if (0 != pp.ToLower().CompareTo("velrorio.exe") && 0 != pp.ToLower().CompareTo("hnccheck.exe"))
+                if (0 != fileName.ToLower().CompareTo("velrorio.exe") && 0 != fileName.ToLower().CompareTo("hnccheck.exe"))
                 {
-                    int index = curPath.IndexOf(cc);
-                    if (index < 0)
+                    if (curPath.IndexOf(modulePath) < 0)
                     {
-                        curPath.Add(cc);
+                        curPath.Add(modulePath);
                     }
                 }
             }
@@ -539,12 +532,9 @@ namespace EvreRio
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(wmiQueryString))
             using (ManagementObjectCollection results = searcher.Get())
             {
-                string retString;
                 foreach (ManagementObject mo in results)
                 {
-                    object temp = mo["ExecutablePath"];
-                    retString = temp.ToString();
-                    return retString;
+                    return mo["ExecutablePath"].ToString();
                 }
             }
             return null;
@@ -554,21 +544,20 @@ namespace EvreRio
         {
             List<string> curPath = new List<string>();
             Process[] processList = Process.GetProcesses();
-            string cc;
+            string fileName;
             foreach (Process pr in processList)
             {
-                cc = string.Empty;
+                fileName = string.Empty;
                 try
                 {
-                    int processId = pr.Id;
-                    string modulePath = GetMainModuleFilepath(processId);
-                    cc = modulePath.Substring(modulePath.LastIndexOf('\\') + 1);
+                    string modulePath = GetMainModuleFilepath(pr.Id);
+                    fileName = modulePath.Substring(modulePath.LastIndexOf('\\') + 1);
                 }
                 catch
                 {
                     continue;
                 }
-                if (0 == cc.ToLower().CompareTo("iexplore.exe"))
+                if (0 == fileName.ToLower().CompareTo("iexplore.exe"))
                 {
                     int length = 0;
                     try
@@ -635,9 +624,7 @@ namespace EvreRio
                 }
             }
 
-            bool result = checkDiskSpace.IsOK();
-
-            return result;
+            return checkDiskSpace.IsOK();
         }
 
         /// <summary>
@@ -656,10 +643,7 @@ namespace EvreRio
                 EventManager.GetInstance().EnableEvent(true);
             }
 
-            UpdateServerResult ret;
-
-            bool isAdmin = IsAdmin();
-            ret = run.RunUpdate(m_protocol, m_packageList, isAdmin);
+            UpdateServerResult ret = run.RunUpdate(m_protocol, m_packageList, IsAdmin());
             switch (ret)
             {
                 case UpdateServerResult.OK:
@@ -850,10 +834,10 @@ namespace EvreRio
 
             if (null != solutionKey)
             {
-                foreach (string ss in solutionKey.GetSubKeyNames())
+                foreach (string product in solutionKey.GetSubKeyNames())
                 {
                     solution = new UpdateItem();
-                    if (true == solution.Initialize(ss))
+                    if (true == solution.Initialize(product))
                     {
                         solutionList.Add(solution);
                     }
@@ -938,14 +922,14 @@ namespace EvreRio
             string version = package.GetUpdateVersion();
             version = version.Substring(version.IndexOf(';') + 1);
 
-            string localCabFile2 = Path.GetDownloadTempPath();
-            Path.AddBackslash(ref localCabFile2);
-            localCabFile2 += "TalretecUtils\\TalretecUtils.cab";
-            string targetPath2 = Path.GetDownloadTempPath();
-            Path.AddBackslash(ref targetPath2);
-            targetPath2 += "TalretecUtils";
+            string utilsCabFile = Path.GetDownloadTempPath();
+            Path.AddBackslash(ref utilsCabFile);
+            utilsCabFile += "TalretecUtils\\TalretecUtils.cab";
+            string utilsPath = Path.GetDownloadTempPath();
+            Path.AddBackslash(ref utilsPath);
+            utilsPath += "TalretecUtils";
 
-            ProductListBase productList = new DeltaProductList(m_protocol, "TalretecUtils", false, localCabFile2, targetPath2);
+            ProductListBase productList = new DeltaProductList(m_protocol, "TalretecUtils", false, utilsCabFile, utilsPath);
 
             string project = ((DeltaProductItem)productList[0]).GetProject();
             string endDeltaIndex = ((DeltaProductItem)productList[0]).GetEndDeltaIndex().ToString();
@@ -999,8 +983,8 @@ namespace EvreRio
                         continue;
                     }
 
-                    string s = string.Format(" \"{0}\" \"{1}\" \"{2}\" ", Path.AddBackslash(localCabPath)+product.GetProductName(), project, endDeltaIndex);
-                    Process.Start(execPath, s);
+                    string arguments = string.Format(" \"{0}\" \"{1}\" \"{2}\" ", Path.AddBackslash(localCabPath)+product.GetProductName(), project, endDeltaIndex);
+                    Process.Start(execPath, arguments);
                 }
                 else
                 {

@@ -118,21 +118,21 @@ namespace VelroRio.Updater.Page
             UpdateMain server = UpdateCore.GetInstance().GetServer();
             ArrayList updateList = server.GetUpdateList();
 
-            EndCategoryItem _endCategoryItem;
+            EndCategoryItem endCategoryItem;
             // Every entry gets a category row, but products are listed only under entries whose
             // exact type is UpdateItem; a subclass or another type gets an empty category.
             foreach (object item in updateList)
             {
-                _endCategoryItem = m_completeNoteUi.AddCategoryItem(item);
+                endCategoryItem = m_completeNoteUi.AddCategoryItem(item);
 
-                if (_endCategoryItem != null && item.GetType() == typeof(UpdateItem))
+                if (endCategoryItem != null && item.GetType() == typeof(UpdateItem))
                 {
                     UpdateItem updateItem = (UpdateItem)item;
 
                     ArrayList updateProductList = updateItem.GetProductList();
                     foreach (object subitem in updateProductList)
                     {
-                        m_completeNoteUi.AddUpdateItem(_endCategoryItem, subitem);
+                        m_completeNoteUi.AddUpdateItem(endCategoryItem, subitem);
                     }
                 }
             }
@@ -153,11 +153,11 @@ namespace VelroRio.Updater.Page
             {
                 EndCategoryItem endNoUpdate = m_completeNoteUi.AddCategoryItem(item);
                 // Direct cast, so any entry that is not an InstallItem throws here.
-                InstallItem _InstallItem = (InstallItem)item;
+                InstallItem installItem = (InstallItem)item;
 
-                ArrayList _InstallProductList = _InstallItem.GetProductList();
+                ArrayList installProductList = installItem.GetProductList();
 
-                foreach (object subitem in _InstallProductList)
+                foreach (object subitem in installProductList)
                 {
                     m_completeNoteUi.AddUpdateItem(endNoUpdate, subitem);
                 }

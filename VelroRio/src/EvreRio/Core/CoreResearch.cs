@@ -74,8 +74,7 @@ namespace EvreRio.Core
                         {
                             return UpdateServerResult.Error_UserAbort;
                         }
-                        FilterInterface AttachedFilter = null;
-                        AttachedFilter = package.GetFilter();
+                        FilterInterface AttachedFilter = package.GetFilter();
                         if (AttachedFilter == null)
                         {
                             package.SetCDN(m_protocol);

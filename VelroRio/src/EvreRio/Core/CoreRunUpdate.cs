@@ -212,10 +212,10 @@ namespace EvreRio.Core
 		/// </summary>
 		private void RecoveryUpdateTarget()
 		{
-			bool br = false;
-			while( false == br )
+			bool noneRemoved = false;
+			while( false == noneRemoved )
 			{
-				br = true;
+				noneRemoved = true;
 				foreach(UpdateItem updateItem in m_packageList)
 				{
 					FilterInterface qFilter = updateItem.GetFilter();
@@ -225,14 +225,14 @@ namespace EvreRio.Core
 					if ( false == UpdateLog.IsUpdateProductList( updateItem.GetProduct() ) )
 					{
 						m_packageList.Remove( updateItem );
-						br = false;
+						noneRemoved = false;
 						break;
 					}
 
-					bool brnew = false;
-					while( false == brnew )
+					bool noProductRemoved = false;
+					while( false == noProductRemoved )
 					{
-						brnew = true;
+						noProductRemoved = true;
 						ArrayList productList = qFilter.GetProductList();
 						foreach( Object os in  productList )
 						{
@@ -241,7 +241,7 @@ namespace EvreRio.Core
 							if ( false == UpdateLog.IsUpdateProductList( updateItem.GetProduct(), item.GetProductName() ) )
 							{
 								productList.Remove( os );
-								brnew = false;
+								noProductRemoved = false;
 								break;
 							}
 						}

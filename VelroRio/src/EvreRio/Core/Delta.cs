@@ -173,8 +173,7 @@ namespace EvreRio.Core
             if( BeginPatchFile != null)
             {
                 bool bSkip = false;
-                bool rtn = false;
-                rtn = BeginPatchFile(this, fileName, fileDir, ref  bSkip);
+                bool rtn = BeginPatchFile(this, fileName, fileDir, ref  bSkip);
                 if(bSkip == true)
                 {
                     return UpdateServerResult.Error_UserAbort;
@@ -231,19 +230,16 @@ namespace EvreRio.Core
         /// </summary>
         private UpdateServerResult LoopPatchDelta(string fromFile, string destFile, string deltaFile)
         {
-            FileAttributes fa = FileAttributes.Normal;
             FileInfo fl = new FileInfo(fromFile);
-            fa = fl.Attributes;
+            FileAttributes fa = fl.Attributes;
             fl.Attributes = FileAttributes.Normal;
 
             // Patching in place cannot write to its own input, so the patch goes to a sibling temp
             // file that replaces the original after the original is deleted.
             if (fromFile == destFile)
             {
-                bool bRet;
-
                 string tempDest = destFile + "._dtapatch";
-                bRet = Patch(fromFile, tempDest, deltaFile, 1u);
+                bool bRet = Patch(fromFile, tempDest, deltaFile, 1u);
 
                 if (bRet == false)
                 {

@@ -58,41 +58,41 @@ namespace VelroRio.Protocol
 
 		/// <summary>
 		/// Each report opens and closes its own connection to the configured server on PORT. The
-		/// status and time arguments are not passed on; the call always sends true and 10.
+		/// time argument is not passed on; the call always sends 10.
 		/// </summary>
-		public override UpdateServerResult ReportPatchStatus(string uniqueID, string curPath, bool status, int time)
+		public override UpdateServerResult ReportPatchStatus(string uniqueID, string curPatch, bool status, int time)
 		{
 			// 서버 연결
 			string updateServer = GetRegServerPath();
 			if ( false == TCPService.OpenServer( updateServer, PORT ) )
 				return UpdateServerResult.Error_Unknown_Update_Server;
 
-			UpdateServerResult result = TCPService.ReportPatchStatus( uniqueID, curPath, status, 10 );
+			UpdateServerResult result = TCPService.ReportPatchStatus( uniqueID, curPatch, status, 10 );
 
 			TCPService.Close();
 			return result;
 		}
 
-		public override UpdateServerResult ReportDownloadStatus(string uniqueID, string curPath, string newPath, bool status, int time)
+		public override UpdateServerResult ReportDownloadStatus(string uniqueID, string curPatch, string newPatch, bool status, int time)
 		{
 			// 서버 연결
 			string updateServer = GetRegServerPath();
 			if ( false == TCPService.OpenServer( updateServer, PORT ) )
 				return UpdateServerResult.Error_Unknown_Update_Server;
 
-			UpdateServerResult result = TCPService.ReportDownloadStatus( uniqueID, curPath, newPath,  status, 10 );
+			UpdateServerResult result = TCPService.ReportDownloadStatus( uniqueID, curPatch, newPatch,  status, 10 );
 			TCPService.Close();
 
 			return result;
 		}
 
-		public override UpdateServerResult ReportUpdateStatus(string uniqueID, string curPath, string newPath, bool status, int time)
+		public override UpdateServerResult ReportUpdateStatus(string uniqueID, string curPatch, string newPatch, bool status, int time)
 		{
 			string updateServer = GetRegServerPath();
 			if ( false == TCPService.OpenServer( updateServer, PORT ) )
 				return UpdateServerResult.Error_Unknown_Update_Server;
 
-			UpdateServerResult result = TCPService.ReportUpdateStatus( uniqueID, curPath, newPath, status, 10 );
+			UpdateServerResult result = TCPService.ReportUpdateStatus( uniqueID, curPatch, newPatch, status, 10 );
 			TCPService.Close();
 
 			return result;
@@ -141,8 +141,7 @@ namespace VelroRio.Protocol
 
 		public override UpdateServerResult GetCDN( string productName, ref string cdnPath, ref string encodingKey, ref int delayTime )
 		{
-			UpdateServerResult result = MakeCDNPath( ref cdnPath, ref encodingKey, productName, ref delayTime );
-			return result;
+			return MakeCDNPath( ref cdnPath, ref encodingKey, productName, ref delayTime );
 		}
 
 		public override void SetCDN( string cdnPath )
@@ -165,8 +164,7 @@ namespace VelroRio.Protocol
 		UpdateServerResult MakeCDNPath( ref string cdnPath, ref string encodingKey, string productName, ref int delayTime )
 		{
 			UpdateLog.WriteLog( "DEBUG: in ProtocolTCP.MakeCDNPath(). Make tcp path", productName );
-			string urlServer = String.Empty;
-			urlServer = GetRegServerPath();
+			string urlServer = GetRegServerPath();
 
 			UpdateServerResult result = GetUrlDownload( urlServer, productName, ref cdnPath, ref encodingKey, ref delayTime );
 			// OK_Delay is passed through unchanged, while any other non-OK result is folded into

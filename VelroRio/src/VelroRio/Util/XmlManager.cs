@@ -31,8 +31,7 @@ namespace VelroRio.Util
 			// Throws KeyNotFoundException if the document was never added; getAttribute behaves
 			// the same way, and only getNode catches it.
 			XmlDocument xmlDoc = UpdateInfo[xmlDocumentName];
-            XmlNodeList nodelist = xmlDoc.SelectNodes(node);
-            return nodelist;
+            return xmlDoc.SelectNodes(node);
         }
 
         /// <summary>
@@ -46,8 +45,7 @@ namespace VelroRio.Util
             try
             {
                 XmlDocument xmlDoc = UpdateInfo[xmlDocumentName];
-                XmlNode rValue = xmlDoc.SelectSingleNode(node);
-                return rValue;
+                return xmlDoc.SelectSingleNode(node);
             }
             catch
             {

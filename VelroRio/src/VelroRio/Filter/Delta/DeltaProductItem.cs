@@ -327,8 +327,8 @@ namespace VelroRio.Filter.Delta
 		private void SetDeltaIndex( string path )
 		{
 			
-			string begindelta = string.Empty;
-			string enddelta = string.Empty;
+			string deltaValue = string.Empty;
+			string deltaPrefix = string.Empty;
 
 			//servicepack 
 			string project;
@@ -339,27 +339,27 @@ namespace VelroRio.Filter.Delta
 
 			// The key name is used only for its length, as the prefix to strip from "Begin"/"End"
 			// values before parsing the number.
-			enddelta = _IniPackage.Key.Delta.ToString();
+			deltaPrefix = _IniPackage.Key.Delta.ToString();
 
             this.m_beginDeltaIndex = 0;
 
             // EndDelta는 얼마나 최신까지 Init되어 있는지 알려줌.
-            begindelta = GetConfigValue("End", path);
+            deltaValue = GetConfigValue("End", path);
             // Throws if End is empty or shorter than the prefix; the value is assumed to be the
             // prefix followed by an integer. Example: "Delta7" gives 8.
-            this.m_endDeltaIndex = int.Parse(begindelta.Substring( enddelta.Length )) + 1;
+            this.m_endDeltaIndex = int.Parse(deltaValue.Substring( deltaPrefix.Length )) + 1;
 
             // 별다른 RollbackFlag가 없을때의 BeginDelta 설정.
-            begindelta = GetConfigValue("Begin", path);
-			if( begindelta == project )
+            deltaValue = GetConfigValue("Begin", path);
+			if( deltaValue == project )
 			{
 				m_beginDeltaIndex = 0; // service pack
 			}
-			else if ( enddelta.Length < begindelta.Length )
+			else if ( deltaPrefix.Length < deltaValue.Length )
 			{
 				// Example: Begin "Delta3" gives index 4. A Begin no longer than the prefix leaves
 				// the index at 0.
-				m_beginDeltaIndex = int.Parse( begindelta.Substring(enddelta.Length) ) + 1;
+				m_beginDeltaIndex = int.Parse( deltaValue.Substring(deltaPrefix.Length) ) + 1;
 			}
             // BeginDelta는 Setup으로 Rollback 했을 때만 조정되어 있음.
             // 그런데 어떤 이유로 Setup부터 다운로드 받는 것 이후로 Delta 다운로드가 되지 않았을 때는
@@ -380,19 +380,19 @@ namespace VelroRio.Filter.Delta
 
 				if ( key != null )
 				{
-					Object objPath = key.GetValue(_RegistryProduct.Key.Project.ToString());
-					if ( objPath != null && objPath.ToString() == project )
+					Object regValue = key.GetValue(_RegistryProduct.Key.Project.ToString());
+					if ( regValue != null && regValue.ToString() == project )
 					{
-						objPath = key.GetValue(_RegistryProduct.Key.Delta.ToString());
-						if (objPath != null)
+						regValue = key.GetValue(_RegistryProduct.Key.Delta.ToString());
+						if (regValue != null)
                         {
                             // Throws if the registry Delta value is not an integer.
-                            int iDeltaPath = int.Parse(objPath.ToString());
-                            if (this.m_beginDeltaIndex <= iDeltaPath)
+                            int recordedDelta = int.Parse(regValue.ToString());
+                            if (this.m_beginDeltaIndex <= recordedDelta)
                             {
                                 // Resume right after the last delta recorded as applied; for
                                 // example a recorded 5 makes the begin index 6.
-                                this.m_beginDeltaIndex = iDeltaPath + 1;
+                                this.m_beginDeltaIndex = recordedDelta + 1;
                             }
                         }
 					}
@@ -402,16 +402,16 @@ namespace VelroRio.Filter.Delta
             }
 
             // 별다른 RollbackFlag가 없을때의 EndDelta 설정.
-            begindelta = GetConfigValue("End", path);
+            deltaValue = GetConfigValue("End", path);
 			// End is parsed a second time so the service-pack case can set the end index to 0;
 			// otherwise the result matches the earlier parse.
-			if( begindelta == project )
+			if( deltaValue == project )
 			{
 				m_endDeltaIndex = 0; // service pack
 			}
-			else if ( enddelta.Length < begindelta.Length )
+			else if ( deltaPrefix.Length < deltaValue.Length )
 			{
-				m_endDeltaIndex = int.Parse( begindelta.Substring(enddelta.Length) ) + 1;
+				m_endDeltaIndex = int.Parse( deltaValue.Substring(deltaPrefix.Length) ) + 1;
 			}			
 		}
 

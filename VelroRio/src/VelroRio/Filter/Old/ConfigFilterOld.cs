@@ -26,14 +26,14 @@ namespace VelroRio.Filter.Old
 
         public override UpdateServerResult Prepare(ProtocolBase protocol)
         {
-            String str = INIManager.GetString((Object)_IniPackage.Section.Main, (Object)_IniPackage.Key.Package, "", this.m_iniPath);
+            String packageName = INIManager.GetString((Object)_IniPackage.Section.Main, (Object)_IniPackage.Key.Package, "", this.m_iniPath);
             // The package name in the INI must match the one expected, and an empty expected name
             // is always rejected.
-            if (str != this.m_packageName || this.m_packageName.Length == 0) 
+            if (packageName != this.m_packageName || this.m_packageName.Length == 0) 
             {
                 return UpdateServerResult.Error_Invalid_Xml_Config;
             }
-            this.m_productList = new OldProductList(protocol, str, this.m_iniPath, this.m_downloadPath);
+            this.m_productList = new OldProductList(protocol, packageName, this.m_iniPath, this.m_downloadPath);
             if (this.m_productList.Count == 0)
             {
                 UpdateLog.WriteLog(true, "DEBUG: in ConfigFilterOld.Prepare(). m_productList", UpdateServerResult.OK);
