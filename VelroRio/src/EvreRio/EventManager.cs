@@ -168,7 +168,7 @@ namespace EvreRio
 
 			e.Result	= UpdateServerResult.OK;
 			e.State		= UpdateControlEventArgs.States.Progress;
-			e.Value		= (double)m_this.m_currentProgress / (double)m_this.m_maxProgress;
+			e.Value		= (double)m_this.m_currentProgress / m_this.m_maxProgress;
 			m_this.RaiseNotifyEvent( e );
 		}
 

@@ -290,7 +290,7 @@ namespace EvreRio.Core
         /// </summary>
         private void MakeUpdateList_Old(String updateIniPath, String precedenceSection, ref ArrayList packageList)
         {
-            int Count = INIManager.GetInt((Object)precedenceSection, (Object)_IniMain.Key.OldPackageCount, 0, updateIniPath);
+            int Count = INIManager.GetInt(precedenceSection, _IniMain.Key.OldPackageCount, 0, updateIniPath);
             for (int i = 0; i < Count; i++)
             {
                 String prd = INIManager.GetString(precedenceSection, _IniMain.Key.OldPackage.ToString() + i.ToString(), string.Empty, updateIniPath);
@@ -328,9 +328,9 @@ namespace EvreRio.Core
                         if (package.GetFilter() != null)
                         {
                             updateInfoUri = null;
-                            infoUri = INIManager.GetString((Object)_IniMain.Section.UpdateInfoPath, (Object)prd, string.Empty, updateIniPath);
+                            infoUri = INIManager.GetString(_IniMain.Section.UpdateInfoPath, prd, string.Empty, updateIniPath);
                             Uri.TryCreate(infoUri, UriKind.Absolute, out updateInfoUri);
-                            if (updateInfoUri != (Uri)null)
+                            if (updateInfoUri != null)
                             {
                                 package.SetUpdateInfoUri(updateInfoUri);
                             }

@@ -385,7 +385,7 @@ namespace EvreRio.Core
 					string deltaRoot = String.Empty;
 					if ( false == item.IsRemoveMark() && item.GetBeginDeltaIndex() < i && item.GetEndDeltaIndex() >= i )
 					{
-						deltaRoot += String.Format( "{0}{1}", _IniPackage.Key.Delta, (Int32)i );
+						deltaRoot += String.Format( "{0}{1}", _IniPackage.Key.Delta, i );
 
 						DeltaPhase deltaPhase = new DeltaPhase();
 						deltaPhase.SetDirectory(productList.PackageName, deltaRoot, productList.DownloadRoot, item.GetInstalledPath() );

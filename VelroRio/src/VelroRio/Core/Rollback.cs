@@ -454,7 +454,7 @@ namespace VelroRio.Core
 					RegistryValueKind valueKind = StringToRegistryValueKind(kind);
 					byte[] bytes = Convert.FromBase64String( data );
 					string text = Encoding.UTF8.GetString( bytes );
-					object value = valueKind == RegistryValueKind.Binary ? (object)bytes : valueKind == RegistryValueKind.MultiString ? (object)text.Split( '\0' ) : text;
+					object value = valueKind == RegistryValueKind.Binary ? bytes : valueKind == RegistryValueKind.MultiString ? (object)text.Split( '\0' ) : text;
 					regkey.SetValue( valueName, value, valueKind );
 					break;
 			}

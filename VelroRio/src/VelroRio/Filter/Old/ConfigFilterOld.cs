@@ -26,7 +26,7 @@ namespace VelroRio.Filter.Old
 
         public override UpdateServerResult Prepare(ProtocolBase protocol)
         {
-            String packageName = INIManager.GetString((Object)_IniPackage.Section.Main, (Object)_IniPackage.Key.Package, "", this.m_iniPath);
+            String packageName = INIManager.GetString(_IniPackage.Section.Main, _IniPackage.Key.Package, "", this.m_iniPath);
             // The package name in the INI must match the one expected, and an empty expected name
             // is always rejected.
             if (packageName != this.m_packageName || this.m_packageName.Length == 0) 
