@@ -118,9 +118,9 @@ namespace VelroRio.Updater
             this.Dispatcher.UnhandledException += new System.Windows.Threading.DispatcherUnhandledExceptionEventHandler(Dispatcher_UnhandledException);
             this.Dispatcher.UnhandledExceptionFilter += new System.Windows.Threading.DispatcherUnhandledExceptionFilterEventHandler(Dispatcher_UnhandledExceptionFilter);
             AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
-			Boolean notRunLateUpdated = uControlMgr.GetServer().IsAbortUpdate();
-            EvreRio.UpdateLog.WriteLog(true, string.Format("Window_Loaded(): abort: {0}", notRunLateUpdated.ToString()));
-            if (notRunLateUpdated)
+			Boolean abortedUpdate = uControlMgr.GetServer().IsAbortUpdate();
+            EvreRio.UpdateLog.WriteLog(true, string.Format("Window_Loaded(): abort: {0}", abortedUpdate.ToString()));
+            if (abortedUpdate)
             {   //아직 업데이트/다운로드가 완료되지 않은 경우 "Continue"페이지로/ 아닌 경우 바로 업데이트 시작
                 SetPage(m_phaseContinue);
             }

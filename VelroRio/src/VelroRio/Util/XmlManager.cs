@@ -18,7 +18,7 @@ namespace VelroRio.Util
         /// 저장된 XML 문서들. key는 문서이름 (Setup, Main, Cache...)
         /// Keys are file paths, which Windows compares without regard to case.
         /// </summary>
-		private static Dictionary<string, XmlDocument> UpdateInfo = new Dictionary<string, XmlDocument>(StringComparer.OrdinalIgnoreCase);
+		private static Dictionary<string, XmlDocument> XmlDocuments = new Dictionary<string, XmlDocument>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// xml 문서의 node(노드)에 대한 모든 리스트를 가져온다.
@@ -30,7 +30,7 @@ namespace VelroRio.Util
         {
 			// Throws KeyNotFoundException if the document was never added; getAttribute behaves
 			// the same way, and only getNode catches it.
-			XmlDocument xmlDoc = UpdateInfo[xmlDocumentName];
+			XmlDocument xmlDoc = XmlDocuments[xmlDocumentName];
             return xmlDoc.SelectNodes(node);
         }
 
@@ -44,7 +44,7 @@ namespace VelroRio.Util
         {
             try
             {
-                XmlDocument xmlDoc = UpdateInfo[xmlDocumentName];
+                XmlDocument xmlDoc = XmlDocuments[xmlDocumentName];
                 return xmlDoc.SelectSingleNode(node);
             }
             catch
@@ -62,7 +62,7 @@ namespace VelroRio.Util
         /// <returns></returns>
 		public static string getAttribute(string nodePath, string attribute, string xmlDocumentName)
         {
-			XmlDocument xmlDoc = UpdateInfo[xmlDocumentName];
+			XmlDocument xmlDoc = XmlDocuments[xmlDocumentName];
             XmlNode node = xmlDoc.SelectSingleNode(nodePath);
             string result = string.Empty;
             try
@@ -107,10 +107,10 @@ namespace VelroRio.Util
             // xmlPath is static state read by OnAfterCopyFile; it must be set before ExtractXml
             // runs, so concurrent addXml calls would clash.
             xmlPath = string.Empty;
-			if (UpdateInfo.ContainsKey(path))
+			if (XmlDocuments.ContainsKey(path))
             {
 				// xml 이 존재하면 캐쉬에서 삭제
-                UpdateInfo.Remove(path);
+                XmlDocuments.Remove(path);
             }
 
             // 압축 풀기
@@ -184,7 +184,7 @@ namespace VelroRio.Util
             xmlDoc.LoadXml(bytesConv);
             
             // 캐쉬
-            UpdateInfo.Add(xmlPath, xmlDoc);
+            XmlDocuments.Add(xmlPath, xmlDoc);
         }
     }
 }
