@@ -82,11 +82,11 @@ namespace EvreRio
         /// <returns>관리자 그룹과의 판정, True는 ok false는 fail</returns>
         public bool IsAdmin()
         {
-            WindowsIdentity i = WindowsIdentity.GetCurrent();
-            if (i != null)
+            WindowsIdentity identity = WindowsIdentity.GetCurrent();
+            if (identity != null)
             {
-                WindowsPrincipal w = new WindowsPrincipal(i);
-                return w.IsInRole(WindowsBuiltInRole.Administrator);
+                WindowsPrincipal principal = new WindowsPrincipal(identity);
+                return principal.IsInRole(WindowsBuiltInRole.Administrator);
             }
             return false;
         }

@@ -283,12 +283,12 @@ namespace EvreRio.Core
         }
 
         /// <summary>
-        /// The parameter named fromFile is the destination path; the downloaded file is moved
-        /// rather than copied, so it is consumed from the delta folder.
+        /// The downloaded file is moved rather than copied, so it is consumed from the delta
+        /// folder.
         /// </summary>
-        private UpdateServerResult LoopPatchNew(string fromFile, string deltaFile)
+        private UpdateServerResult LoopPatchNew(string destFile, string deltaFile)
         {
-            FileInfo fl = new FileInfo(fromFile);
+            FileInfo fl = new FileInfo(destFile);
             if (fl.Exists == true)
             {
                 fl.Attributes = FileAttributes.Normal;
@@ -298,17 +298,17 @@ namespace EvreRio.Core
                 }
                 catch
                 {
-                    UpdateLog.WriteLog("Delta Patch", string.Format("Fail Delta mode. Old File Delete Error  {0}", fromFile));
+                    UpdateLog.WriteLog("Delta Patch", string.Format("Fail Delta mode. Old File Delete Error  {0}", destFile));
                     return UpdateServerResult.Error_Cannot_Apply_Copy;
                 }
             }
             try
             {
-                File.Move(deltaFile, fromFile);
+                File.Move(deltaFile, destFile);
             }
             catch
             {
-                UpdateLog.WriteLog("Delta Patch", string.Format("Fail Delta mode. New File Move Error  {0}", fromFile));
+                UpdateLog.WriteLog("Delta Patch", string.Format("Fail Delta mode. New File Move Error  {0}", destFile));
                 return UpdateServerResult.Error_Cannot_Apply_Copy;
             }
             return UpdateServerResult.TRUE;
@@ -318,9 +318,9 @@ namespace EvreRio.Core
         /// Replaces the target with a zero-length file. Its previous attributes are kept, or Normal
         /// is used if it did not exist; errors here are not caught.
         /// </summary>
-        private void LoopPatchEmpty(string fromFile)
+        private void LoopPatchEmpty(string destFile)
         {
-            FileInfo fl = new FileInfo(fromFile);
+            FileInfo fl = new FileInfo(destFile);
             FileAttributes fa = FileAttributes.Normal;
             if (fl.Exists == true)
             {
@@ -329,10 +329,10 @@ namespace EvreRio.Core
                 fl.Delete();
             }
 
-            FileStream strmFile = File.Create(fromFile);
+            FileStream strmFile = File.Create(destFile);
             strmFile.Close();
 
-            fl = new FileInfo(fromFile);
+            fl = new FileInfo(destFile);
             fl.Attributes = fa;
         }
 
